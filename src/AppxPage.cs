@@ -14,12 +14,12 @@ public sealed class AppxPage : Page
     public AppxPage()
     {
         _bDel = UI.Btn(L.T("Удалить отмеченные"), (_, _) => Remove(), false, 0);
-        Bar.Controls.AddRange(
+        Bar.Controls.AddRange([
             UI.Btn(L.T("Обновить"), (_, _) => LoadApps(), true, 0),
             UI.Btn(L.T("Отметить рекомендуемые"), (_, _) =>
             { foreach (ListViewItem it in _lv.Items) it.Checked = ((AppxItem)it.Tag!).Recommend.Length > 0; }, false, 0),
             UI.Btn(L.T("Снять всё"), (_, _) => { foreach (ListViewItem it in _lv.Items) it.Checked = false; }, false, 0),
-            _bDel, Status);
+            _bDel, Status]);
         // Marks the size column for numeric sorting; UI.Num stores the raw byte count alongside
         // the formatted text.
         _lv.Columns[1].Tag = "num";

@@ -259,10 +259,10 @@ static class Cli
             m.Invoke(lv, [new ColumnClickEventArgs(1)]);
             bool base1 = lv.Items[0].Text == "c" && lv.Items[2].Text == "a";
             var st = UI.SortState(lv);
-            Check("header click on numeric column sorts descending", base1 && st.col == 1 && st.desc);
+            Check("header click on numeric column sorts descending", base1 && st.Col == 1 && st.Desc);
             m.Invoke(lv, [new ColumnClickEventArgs(1)]);
             st = UI.SortState(lv);
-            Check("second click toggles to ascending (handler attached exactly once)", lv.Items[0].Text == "a" && lv.Items[2].Text == "c" && st.col == 1 && st.desc == false);
+            Check("second click toggles to ascending (handler attached exactly once)", lv.Items[0].Text == "a" && lv.Items[2].Text == "c" && st.Col == 1 && st.Desc == false);
             // Switching to text column 0 starts ascending again, independent of the previous
             // numeric sort direction.
             m.Invoke(lv, [new ColumnClickEventArgs(0)]);

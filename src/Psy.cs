@@ -41,8 +41,9 @@ public static class U
         try{return Run(Pwsh,$"-NoProfile -NonInteractive -ExecutionPolicy Bypass -File \"{file}\"",ct,onLine);}finally{try{File.Delete(file);}catch{}}
     }
     public sealed class ProcResult{public int Code;public string Out="";public string Err="";}
-    public static ProcResult Run(string exe,string args,CancellationToken ct=default,Action<string>? onLine=null,bool oem=false,int timeoutMs=0)
+    public static ProcResult Run(string exe,string args,CancellationToken ct=default,Action<string>? onLine=null,bool oem=false,int timeoutMs=0,bool log=false)
     {
+        if(log)Log.W(exe+" "+args);
         var psi=new ProcessStartInfo(exe,args){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true,
             StandardOutputEncoding=oem?Encoding.GetEncoding(OemCodePage()):new UTF8Encoding(false),StandardErrorEncoding=oem?Encoding.GetEncoding(OemCodePage()):new UTF8Encoding(false)};
         var r=new ProcResult();
@@ -58,10 +59,10 @@ public static class U
         p.BeginOutputReadLine();p.BeginErrorReadLine();
         // Cancelling kills the whole process tree; WaitForExit then returns, and the code returned
         // is whatever the killed process ends with.
-        using var reg=ct.Register(()=>{try{p.Kill(entireProcessTree:true);}catch{}});
+        using var reg=ct.Register(()=>{try{p.Kill();}catch{}});
         // The second WaitForExit with no argument waits for the redirected streams to drain after
         // the kill, so Out and Err are complete.
-        if(timeoutMs>0){if(!p.WaitForExit(timeoutMs)){try{p.Kill(entireProcessTree:true);}catch{}}p.WaitForExit();}else p.WaitForExit();
+        if(timeoutMs>0){if(!p.WaitForExit(timeoutMs)){try{p.Kill();}catch{}}p.WaitForExit();}else p.WaitForExit();
         r.Code=p.ExitCode;r.Out=so.ToString();r.Err=se.ToString();return r;
     }
     [DllImport("kernel32.dll")]private static extern uint GetOEMCP();
@@ -192,7 +193,7 @@ public static class U
     /// A path already carrying \\?\ is returned unchanged; \\srv\share becomes \\?\UNC\srv\share
     /// and C:\x becomes \\?\C:\x. Relative paths are not resolved here.
     /// </summary>
-    public static string Wide(string p)=>p.StartsWith(@"\\?\")?p:p.StartsWith(@"\\")?@"\\?\UNC\"+p.Substring(2):@"\\?\"+p;
+    public static string Wide(string p)=>Path.DirectorySeparatorChar=='/'?p:p.StartsWith(@"\\?\")?p:p.StartsWith(@"\\")?@"\\?\UNC\"+p.Substring(2):@"\\?\"+p;
     [DllImport("advapi32.dll",SetLastError=true)]static extern bool OpenProcessToken(IntPtr h,uint access,out IntPtr tok);
     [DllImport("advapi32.dll",CharSet=CharSet.Unicode,SetLastError=true)]static extern bool LookupPrivilegeValueW(string sys,string name,out long luid);
     [DllImport("advapi32.dll",SetLastError=true)]static extern bool AdjustTokenPrivileges(IntPtr tok,bool disableAll,ref TOKEN_PRIVILEGES tp,uint len,IntPtr prev,IntPtr retLen);
@@ -239,5 +240,5 @@ public static class U
 public interface IThemed{void ApplyTheme(Palette p);}
 
 public enum Risk{Safe,Medium,High}
-public enum StartKind{RunHKCU,RunHKLM,RunHKLM32,RunOnceHKCU,RunOnceHKLM,FolderUser,FolderCommon,Task,Service}
+public enum StartKind{RunHKCU,RunHKLM,RunHKLM32,RunOnceHKCU,RunOnceHKLM,FolderUser,FolderCommon,Task,Service,ServiceFolder,TaskHidden}
 public enum RuleKind{DirContents,Files,RecycleBin,EventLogs,Thumbnails}

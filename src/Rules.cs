@@ -1,8 +1,5 @@
 namespace GarleBex;
 
-public enum Risk { Safe, Medium, High }
-public enum RuleKind { File, Dir, Raw, Defender, Recycle, Old, Install }
-
 /// <summary>
 /// One cleanup item. Scan fills Files/Dirs/Roots.
 /// </summary>

@@ -247,7 +247,7 @@ public static class Tools
     public static U.ProcResult CompactOs(string mode, CancellationToken ct, Action<string>? onLine) =>
         U.Run("compact.exe", "/CompactOS:" + mode, ct, onLine);
 
-    public static U.ProcResult CompactDir(string dir, string algo, bool uncompress, CancellationToken ct, Action<string>? onLine) =>
+    public static U.ProcResult CompactDir(string dir, string algo, bool uncompress, CancellationToken ct, Action<string>? onLine = null) =>
         U.Run("compact.exe", (uncompress ? "/u " : "/c /exe:" + algo + " ") + "/s:\"" + dir.TrimEnd('\\') + "\" /i /q", ct, onLine);
 
     /* ===== 7. Индекс поиска ===== */
@@ -306,4 +306,18 @@ public static class Tools
     /// Only JSON strings are read, so null or a missing field gives "".
     /// </summary>
     private static string G(JsonElement e, string n) => e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
+}
+
+public sealed class DriverPkg
+{
+    public string Published = "", Original = "", Provider = "", Class = "", Version = "", Dir = "";
+    public DateTime Date;
+    public long Size = -1;
+    public bool BootCritical, Old;
+}
+
+public sealed class InstallerFile
+{
+    public string Path = "", Kind = "", Product = "";
+    public long Size;
 }

@@ -106,7 +106,7 @@ public sealed class ToolsPage : Page
             UI.Btn(L.T("Включить"), (_,_) => Compact("always")), UI.Btn(L.T("Выключить"), (_,_) => Compact("never"))));
         stack.Controls.Add(Row(_idx, UI.Btn(L.T("Перестроить индекс поиска"), (_,_) => RebuildIndex()),
             UI.Lbl(L.T("Служба WSearch перезапускается, индекс строится заново в фоне."), "muted")));
-        _dump.Items.AddRange(Tools.DumpKinds.Select(k => (object)k.label).ToArray());
+        _dump.Items.AddRange(Tools.DumpKinds.Select(k => (object)k.Label).ToArray());
         stack.Controls.Add(Row(UI.Lbl(L.T("Дамп памяти при BSOD:"), null), _dump, UI.Btn(L.T("Применить"), (_,_) => ApplyDump()),
             UI.Lbl(L.T("«малый» = 256 КБ Minidump вместо MEMORY.DMP размером с ОЗУ."), "muted")));
         outer.Controls.Add(stack, 0, 1);
@@ -130,7 +130,7 @@ public sealed class ToolsPage : Page
         var kind = Tools.CrashDumpKind();
         // An unrecognised CrashDumpEnabled value gives FindIndex -1, which is clamped to the first
         // entry so the combo always has a selection.
-        _dump.SelectedIndex = Math.Max(0, Array.FindIndex(Tools.DumpKinds, d => d.kind == kind));
+        _dump.SelectedIndex = Math.Max(0, Array.FindIndex(Tools.DumpKinds, d => d.Value == kind));
         _res.Text = L.T("Зарезервированное хранилище: …");
         // Reserved storage is queried off the UI thread, so the label shows a placeholder first
         // and the result is marshalled back with BeginInvoke; a null result means the state could
@@ -171,7 +171,7 @@ public sealed class ToolsPage : Page
 
     void ApplyDump()
     {
-        try { Tools.SetCrashDumpKind(Tools.DumpKinds[_dump.SelectedIndex].kind); Log.W($"CrashDumpEnabled = {Tools.DumpKinds[_dump.SelectedIndex].kind} ({Tools.DumpKinds[_dump.SelectedIndex].label})"); }
+        try { Tools.SetCrashDumpKind(Tools.DumpKinds[_dump.SelectedIndex].Value); Log.W($"CrashDumpEnabled = {Tools.DumpKinds[_dump.SelectedIndex].Value} ({Tools.DumpKinds[_dump.SelectedIndex].Label})"); }
         catch (Exception ex) { Log.W("CrashControl: " + ex.Message); }
     }
 
@@ -285,7 +285,7 @@ public sealed class ToolsPage : Page
     /// Splits on '\n' with trimming, so CRLF output still gives clean lines; empty output returns
     /// an empty string.
     /// </summary>
-    static string Last(string s) { var ln = s.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries); return ln.Length > 0 ? ln[^1] : ""; }
+    static string Last(string s) { var ln = s.Split('\n').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray(); return ln.Length > 0 ? ln[^1] : ""; }
 
     // ---------------- MSI ----------------
     void LoadMsi()
