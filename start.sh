@@ -42,7 +42,9 @@ main() {
   setup || exit 1
   local exe="$here/src/bin/Release/net48/TelsaNix.exe"
   if [ ! -f "$exe" ] || [ -n "$(find "$here/src" "$here/stubs/win32" -type f -newer "$exe" -not -path '*/bin/*' -not -path '*/obj/*' | head -1)" ]; then
-    dotnet build "$here/src" -c Release -nologo > /tmp/telsanix-build.log 2>&1 || { cat /tmp/telsanix-build.log >&2; exit 1; }
+    local log; log=$(mktemp)
+    dotnet build "$here/src" -c Release -nologo > "$log" 2>&1 || { cat "$log" >&2; exit 1; }
+    rm -f "$log"
   fi
   host "${TELSANIX_HOST:-$HOME/.telsanix-host}"
   exec env "$x86" mono "$exe" "$@"
