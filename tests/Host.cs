@@ -30,7 +30,6 @@ sealed class Host : IDisposable
         Directory.CreateDirectory(b);
         Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(b, "registry"));
         Environment.SetEnvironmentVariable("HOME", b);
-        Environment.SetEnvironmentVariable("MONO_IOMAP", "all");
         Environment.SetEnvironmentVariable("PSModulePath", Path.Combine(Repo, "stubs", "ps"));
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
     }

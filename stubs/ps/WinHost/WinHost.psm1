@@ -12,7 +12,7 @@ function Read-State([string]$Name) {
 function Write-State([string]$Name, $Items) {
     $p = Get-StatePath $Name
     New-Item -ItemType Directory -Force -Path (Split-Path $p) | Out-Null
-    ConvertTo-Json -InputObject @($Items) -Depth 5 | Set-Content -LiteralPath $p
+    ConvertTo-Json -InputObject @($Items | Where-Object { $null -ne $_ }) -Depth 5 | Set-Content -LiteralPath $p
 }
 
 Get-ChildItem -Path $PSScriptRoot -Filter *.ps1 | ForEach-Object { . $_.FullName }
