@@ -195,19 +195,19 @@ static class Cli
                 U.Run("icacls.exe", $"\"{foreign}\" /inheritance:r /grant *S-1-5-18:F /Q", default, null, true);
             }
 
-            var rule = new Rule { Id = "t_age", Name = "age", Kind = RuleKind.Files, Patterns = [Path.Combine(root, "*.log"), Path.Combine(root, "plain.txt")], MinAgeDays = 5 };
+            var rule = new Rule { Id = "t_age", Name = "age", Kind = RuleKind.Files, Patterns = [root + @"\*.log", Path.Combine(root, "plain.txt")], MinAgeDays = 5 };
             Cleaner.Scan(rule, CancellationToken.None);
             // Both patterns match, but plain.txt was just written and old.log was backdated 10
             // days. With MinAgeDays = 5, only old.log may be kept.
             Check("MinAgeDays keeps only old file", rule.Files.Count == 1 && rule.Files[0].Item1.EndsWith("old.log"));
 
-            var m = U.Glob(Path.Combine(root, "*", "b", "*.txt"));
+            var m = U.Glob(root + @"\*\b\*.txt");
             // deep.txt sits under a\b\c, so a single wildcard segment followed by b must not match
             // it. Zero hits is expected, and one hit here would mean the glob is recursing.
             Check("Glob wildcard segments", m.Count == 0);
-            m = U.Glob(Path.Combine(root, "*", "b", "c", "*.txt"));
+            m = U.Glob(root + @"\*\b\c\*.txt");
             Check("Glob deep wildcard", m.Count == 1);
-            Check("Glob does not enter junction", U.Glob(Path.Combine(root, "*", "keep.txt")).Count == 0);
+            Check("Glob does not enter junction", U.Glob(root + @"\*\keep.txt").Count == 0);
 
             rule = new Rule { Id = "t_dir", Name = "dir", Kind = RuleKind.DirContents, Patterns = [root] };
             Cleaner.Scan(rule, CancellationToken.None);
