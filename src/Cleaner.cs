@@ -8,7 +8,7 @@ public static class Cleaner
     public sealed class Result { public int Deleted, Failed; public long Freed; public List<string> Errors = []; }
 
     // An event log's file: a "/" in the log name is written "%4".
-    static string Evtx(string log) => Path.Combine(U.Env(@"%SystemRoot%\System32\winevt\Logs"), log.Replace("/", "%4") + ".evtx");
+    static string Evtx(string log) => Path.Combine(U.Env("%SystemRoot%"), "System32", "winevt", "Logs", log.Replace("/", "%4") + ".evtx");
 
     public static void Scan(Rule rule, CancellationToken ct)
     {
