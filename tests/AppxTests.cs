@@ -8,8 +8,6 @@ public class AppxTests
     static Host Machine()
     {
         var host = new Host();
-        // Mono reads MONO_IOMAP only at start, which Host sets too late: U.Pwsh's backslash path is then one file name.
-        Host.Sh("ln", "-s", host.P(@"Program Files\PowerShell\7\pwsh.exe"), host.Root + @"/Program Files\PowerShell\7\pwsh.exe");
         host.Put(@"Program Files\WindowsApps\Paint\a.exe", 100);
         host.Put(@"Program Files\WindowsApps\Paint\Assets\b.png", 200);
         string Pkg(string name, bool nr = false, string dir = "") =>

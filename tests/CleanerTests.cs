@@ -23,8 +23,6 @@ public class CleanerTests
         Directory.SetLastWriteTime(host.P(@"Users\user\AppData\Local\Temp\sub"), old);
 
         var rules = Rules.All().Where(r => r.Id is "tmp_user" or "prefetch" or "electron").ToList();
-        // Mono reads "\" as "/" only with MONO_IOMAP set at its start, which the test process lacks.
-        rules[0].Patterns = [host.P(@"Users\user\AppData\Local\Temp")]; rules[1].Patterns = [host.P(@"Windows\Prefetch")];
         rules.ForEach(r => Cleaner.Scan(r, default));
         Assert.Equal([(300L, 2), (300L, 1), (400L, 1)], rules.Select(r => (r.Size, r.Count)));
         foreach (var r in rules) Assert.Equal(0, Cleaner.Clean(r, default).Failed);
