@@ -139,6 +139,23 @@ BOOL CloseHandle(void *h)
 
 uint32_t GetOEMCP(void) { return 65001; }
 
+/* BY_HANDLE_FILE_INFORMATION's volume serial (device), file index (inode) and link count, from lstat of
+ * the handle's path: hard links of one file share them. The other fields stay 0. */
+typedef struct { uint32_t attrs, created[2], accessed[2], written[2], volume, size_high, size_low, links, index_high, index_low; } BY_HANDLE_FILE_INFORMATION;
+
+BOOL GetFileInformationByHandle(void *h, BY_HANDLE_FILE_INFORMATION *info)
+{
+    intptr_t i = (intptr_t)h;
+    struct stat st;
+    if (i <= 0 || i >= 256 || !handles[i].path) return fail(E_INVALID_HANDLE);
+    if (lstat(handles[i].path, &st) != 0) return fail(missing(handles[i].path));
+    memset(info, 0, sizeof *info);
+    info->volume = (uint32_t)st.st_dev;
+    info->links = (uint32_t)st.st_nlink;
+    info->index_high = (uint32_t)((uint64_t)st.st_ino >> 32); info->index_low = (uint32_t)st.st_ino;
+    return 1;
+}
+
 /* ---- shell32: the Recycle Bin ---- */
 
 static char *bin_dir(void)
