@@ -17,6 +17,7 @@ public static class Duplicates
     /// Groups of files alike in name (any case), size, write time and, with created, creation time;
     /// hard links of one file count once; content splits each group by the XXH64 of the whole file.
     /// Each group is sorted by path (the first is the original); groups come biggest waste first.
+    /// Stopped, it gives what it has found so far, leaving out groups whose content it has not compared.
     /// </summary>
     public static List<List<DupFile>> Scan(IEnumerable<string> roots, long min, bool created, bool content, bool includeSystem, CancellationToken ct, Action<string> progress)
     {
@@ -25,11 +26,10 @@ public static class Duplicates
         var files = new List<DupFile>();
         var dirs = new Stack<string>(roots.Reverse());
         int said = Environment.TickCount - 1000;
-        while (dirs.Count > 0)
+        while (dirs.Count > 0 && !ct.IsCancellationRequested)
         {
             var d = dirs.Pop();
             if (skip.Contains(d.TrimEnd('\\', '/'))) continue;
-            ct.ThrowIfCancellationRequested();
             if (Environment.TickCount - said >= 500) { said = Environment.TickCount; progress(L.F("Поиск: {0} (файлов {1})", d, files.Count)); }
             try
             {
@@ -44,7 +44,7 @@ public static class Duplicates
         if (content)
         {
             progress(L.T("Сверка содержимого…"));
-            groups = groups.Where(g => g.Count > 1).SelectMany(g => g.GroupBy(f => { ct.ThrowIfCancellationRequested(); return Hash(f.Path); }).Where(h => h.Key != null).Select(h => h.ToList()));
+            groups = groups.Where(g => g.Count > 1).SelectMany(g => g.GroupBy(f => ct.IsCancellationRequested ? null : Hash(f.Path)).Where(h => h.Key != null).Select(h => h.ToList()));
         }
         var res = groups.Where(g => g.Count > 1).OrderByDescending(g => g[0].Size * (g.Count - 1)).ToList();
         for (int i = 0; i < res.Count; i++) foreach (var f in res[i]) f.Group = i + 1;
