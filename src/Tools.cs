@@ -35,7 +35,7 @@ public static class Tools
                 };
                 // A date that fails to parse leaves Date at DateTime.MinValue, which puts that
                 // package last when versions tie.
-                DateTime.TryParse(G(el, "t"), out d.Date);
+                DateTime.TryParse(G(el, "t"), System.Globalization.CultureInfo.InvariantCulture, 0, out d.Date);
                 // Packages with no directory keep Dir as "" and are skipped by the size pass.
                 d.Dir = Path.GetDirectoryName(d.Original) ?? "";
                 list.Add(d);
@@ -190,7 +190,7 @@ public static class Tools
         // Volumes without a letter give an empty Drive, and volumes with no copies give Count 0.
         string ps = "$vols = @{}; Get-CimInstance Win32_Volume | ForEach-Object { if ($_.DriveLetter) { $vols[$_.DeviceID] = $_.DriveLetter } }\r\n" +
                     "$cnt = @{}; Get-CimInstance Win32_ShadowCopy | ForEach-Object { $k = $_.VolumeName; if ($cnt.ContainsKey($k)) { $cnt[$k]++ } else { $cnt[$k] = 1 } }\r\n" +
-                    "Get-CimInstance Win32_ShadowStorage | ForEach-Object { $v = $_.Volume.DeviceID; [pscustomobject]@{ d = $vols[$v]; u = [long]$_.UsedSpace; a = [long]$_.AllocatedSpace; m = [long]$_.MaxSpace; c = [int]$cnt[$v] } } | ConvertTo-Json -Compress -AsArray";
+                    "Get-CimInstance Win32_ShadowStorage | ForEach-Object { $v = $_.Volume.DeviceID; [pscustomobject]@{ d = $vols[$v]; u = [long]$_.UsedSpace; a = [long]$_.AllocatedSpace; m = [long][math]::Min([decimal]$_.MaxSpace, [long]::MaxValue); c = [int]$cnt[$v] } } | ConvertTo-Json -Compress -AsArray";
         var list = new List<ShadowVol>();
         var r = U.Ps(ps, ct);
         try
