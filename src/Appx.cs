@@ -34,7 +34,7 @@ public static class Appx
             {
                 var a = new AppxItem
                 {
-                    Name = G(el, "n"), FullName = G(el, "f"), Version = G(el, "v"), Publisher = G(el, "p"), Location = G(el, "l"),
+                    Name = Tools.G(el, "n"), FullName = Tools.G(el, "f"), Version = Tools.G(el, "v"), Publisher = Tools.G(el, "p"), Location = Tools.G(el, "l"),
                     NonRemovable = el.GetProperty("r").ValueKind == JsonValueKind.True, Provisioned = el.GetProperty("o").ValueKind == JsonValueKind.True,
                 };
                 var why = Safe.FirstOrDefault(s => s.Names.Contains(a.Name, StringComparer.OrdinalIgnoreCase)).Why;
@@ -64,5 +64,4 @@ public static class Appx
 
     // A single-quoted PowerShell literal.
     private static string Q(string s) => "'" + s.Replace("'", "''") + "'";
-    private static string G(JsonElement e, string n) => e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 }

@@ -60,15 +60,13 @@ public static class Duplicates
     // The file's identity (volume, index): the same for every hard link of one file; the path when it cannot be read.
     static object Id(string path)
     {
-        var h = CreateFileW(path, 0, 7, IntPtr.Zero, 3 /*OPEN_EXISTING*/, 0x02000000 /*BACKUP_SEMANTICS*/, IntPtr.Zero);
+        var h = U.CreateFileW(path, 0, 7, IntPtr.Zero, 3 /*OPEN_EXISTING*/, 0x02000000 /*BACKUP_SEMANTICS*/, IntPtr.Zero);
         if (h == new IntPtr(-1)) return path;
         try { return GetFileInformationByHandle(h, out var i) ? (i.Volume, i.IndexHigh, i.IndexLow) : path; }
-        finally { CloseHandle(h); }
+        finally { U.CloseHandle(h); }
     }
 
     [StructLayout(LayoutKind.Sequential)]
     struct BY_HANDLE_FILE_INFORMATION { public uint Attributes; public FILETIME Created, Accessed, Written; public uint Volume, SizeHigh, SizeLow, Links, IndexHigh, IndexLow; }
-    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)] static extern IntPtr CreateFileW(string path, uint access, uint share, IntPtr sec, uint disp, uint flags, IntPtr templ);
     [DllImport("kernel32.dll", SetLastError = true)] static extern bool GetFileInformationByHandle(IntPtr h, out BY_HANDLE_FILE_INFORMATION info);
-    [DllImport("kernel32.dll")] static extern bool CloseHandle(IntPtr h);
 }

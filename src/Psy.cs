@@ -168,8 +168,8 @@ public static class U
     [DllImport("kernel32.dll",CharSet=CharSet.Unicode,SetLastError=true)]static extern bool DeleteFileW(string path);
     [DllImport("kernel32.dll",CharSet=CharSet.Unicode,SetLastError=true)]static extern bool RemoveDirectoryW(string path);
     [DllImport("kernel32.dll",CharSet=CharSet.Unicode,SetLastError=true)]static extern bool SetFileAttributesW(string path,uint attrs);
-    [DllImport("kernel32.dll",CharSet=CharSet.Unicode,SetLastError=true)]static extern IntPtr CreateFileW(string path,uint access,uint share,IntPtr sec,uint disp,uint flags,IntPtr templ);
-    [DllImport("kernel32.dll")]static extern bool CloseHandle(IntPtr h);
+    [DllImport("kernel32.dll",CharSet=CharSet.Unicode,SetLastError=true)]internal static extern IntPtr CreateFileW(string path,uint access,uint share,IntPtr sec,uint disp,uint flags,IntPtr templ);
+    [DllImport("kernel32.dll")]internal static extern bool CloseHandle(IntPtr h);
     public static string Win32Msg(int err)=>new Win32Exception(err).Message;
 
     // Включает в токене процесса права SeBackup/SeRestore/SeTakeOwnership (если они у него есть).

@@ -305,7 +305,7 @@ public static class Tools
     /// <summary>
     /// Only JSON strings are read, so null or a missing field gives "".
     /// </summary>
-    private static string G(JsonElement e, string n) => e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
+    internal static string G(JsonElement e, string n) => e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 }
 
 public sealed class DriverPkg

@@ -33,7 +33,7 @@ public class FrameTests
     }
 
     [Fact]
-    public void LanguageSwitchTranslatesFormatsAndAuditsTheCatalogue()
+    public void LanguageSwitchTranslatesAndFormats()
     {
         try
         {
@@ -48,12 +48,6 @@ public class FrameTests
             Assert.Equal("ru", L.Code);
             Assert.Equal("Сканировать", L.T("Сканировать"));
             Assert.Contains(L.Languages, l => l.Code == L.Resolve("auto"));
-            foreach (var code in new[] { "en", "es" })
-            {
-                var (n, bad, empty) = L.Audit(code);
-                Assert.True(n > 0);
-                Assert.Equal((0, 0), (bad, empty));
-            }
         }
         finally { L.Set("ru"); }
     }

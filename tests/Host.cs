@@ -41,9 +41,7 @@ sealed class Host : IDisposable
         foreach (var d in new[] { @"Windows\Temp", @"Windows\System32", "ProgramData", @"Program Files\PowerShell\7", "Program Files (x86)",
                      @"Users\user\AppData\Local\Temp", @"Users\user\AppData\Roaming", @"Users\user\Desktop", "$Recycle.Bin", "state" })
             Directory.CreateDirectory(P(d));
-        var pwsh = new[] { Environment.GetEnvironmentVariable("PATH") ?? "", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".dotnet", "tools") }
-            .SelectMany(p => p.Split(':')).Select(p => Path.Combine(p, "pwsh")).FirstOrDefault(File.Exists)
-            ?? "/root/.dotnet/tools/pwsh";
+        var pwsh = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(':').Select(p => Path.Combine(p, "pwsh")).First(File.Exists);
         Sh("ln", "-s", pwsh, P(@"Program Files\PowerShell\7\pwsh.exe"));
         foreach (var (k, v) in new[] { ("SystemRoot", @"Windows"), ("windir", "Windows"), ("ProgramData", "ProgramData"), ("ProgramFiles", "Program Files"),
                      ("ProgramFiles(x86)", "Program Files (x86)"), ("LOCALAPPDATA", @"Users\user\AppData\Local"), ("APPDATA", @"Users\user\AppData\Roaming"),

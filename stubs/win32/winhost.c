@@ -168,22 +168,27 @@ static char *bin_dir(void)
     return b;
 }
 
+/* Calls fn on each entry of folder p (not "." or ".."); returns the sum of what it returns. */
+static int64_t each(const char *p, int64_t (*fn)(const char *))
+{
+    int64_t sum = 0;
+    DIR *d = opendir(p);
+    struct dirent *e;
+    while (d && (e = readdir(d))) {
+        if (!strcmp(e->d_name, ".") || !strcmp(e->d_name, "..")) continue;
+        char *c; if (asprintf(&c, "%s/%s", p, e->d_name) < 0) break;
+        sum += fn(c); free(c);
+    }
+    if (d) closedir(d);
+    return sum;
+}
+
 /* Removes a tree without following links; returns 0 or a Win32 code. */
-static int remove_tree(const char *p)
+static int64_t remove_tree(const char *p)
 {
     struct stat st;
     if (lstat(p, &st) != 0) return missing(p);
-    if (S_ISDIR(st.st_mode)) {
-        DIR *d = opendir(p);
-        struct dirent *e;
-        while (d && (e = readdir(d))) {
-            if (!strcmp(e->d_name, ".") || !strcmp(e->d_name, "..")) continue;
-            char *c; if (asprintf(&c, "%s/%s", p, e->d_name) < 0) break;
-            remove_tree(c); free(c);
-        }
-        if (d) closedir(d);
-        return rmdir(p) == 0 ? 0 : E_ACCESS_DENIED;
-    }
+    if (S_ISDIR(st.st_mode)) { each(p, remove_tree); return rmdir(p) == 0 ? 0 : E_ACCESS_DENIED; }
     return unlink(p) == 0 ? 0 : E_ACCESS_DENIED;
 }
 
@@ -214,7 +219,7 @@ int SHFileOperationW(SHFILEOPSTRUCTW *op)
     for (const WCHAR *w = op->pFrom; *w; ) {
         long n = 0; while (w[n]) n++;
         char *p = utf8(w, n);
-        int r = op->fFlags & FOF_ALLOWUNDO ? to_bin(p) : remove_tree(p);
+        int r = op->fFlags & FOF_ALLOWUNDO ? to_bin(p) : (int)remove_tree(p);
         if (r && !result) result = r;
         free(p);
         w += n + 1;
@@ -227,18 +232,10 @@ static int64_t tree_size(const char *p)
 {
     struct stat st;
     if (lstat(p, &st) != 0) return 0;
-    if (!S_ISDIR(st.st_mode)) return S_ISREG(st.st_mode) ? st.st_size : 0;
-    int64_t s = 0;
-    DIR *d = opendir(p);
-    struct dirent *e;
-    while (d && (e = readdir(d))) {
-        if (!strcmp(e->d_name, ".") || !strcmp(e->d_name, "..")) continue;
-        char *c; if (asprintf(&c, "%s/%s", p, e->d_name) < 0) break;
-        s += tree_size(c); free(c);
-    }
-    if (d) closedir(d);
-    return s;
+    return S_ISDIR(st.st_mode) ? each(p, tree_size) : S_ISREG(st.st_mode) ? st.st_size : 0;
 }
+
+static int64_t one(const char *p) { (void)p; return 1; }
 
 typedef struct { int32_t cbSize; int64_t i64Size, i64NumItems; } SHQUERYRBINFO;
 
@@ -247,11 +244,7 @@ int SHQueryRecycleBinW(const WCHAR *root, SHQUERYRBINFO *info)
     (void)root;
     char *bin = bin_dir();
     info->i64Size = tree_size(bin);
-    info->i64NumItems = 0;
-    DIR *d = opendir(bin);
-    struct dirent *e;
-    while (d && (e = readdir(d))) if (strcmp(e->d_name, ".") && strcmp(e->d_name, "..")) info->i64NumItems++;
-    if (d) closedir(d);
+    info->i64NumItems = each(bin, one);
     free(bin);
     return 0;
 }
@@ -260,14 +253,7 @@ int SHEmptyRecycleBinW(void *hwnd, const WCHAR *root, uint32_t flags)
 {
     (void)hwnd; (void)root; (void)flags;
     char *bin = bin_dir();
-    DIR *d = opendir(bin);
-    struct dirent *e;
-    while (d && (e = readdir(d))) {
-        if (!strcmp(e->d_name, ".") || !strcmp(e->d_name, "..")) continue;
-        char *c; if (asprintf(&c, "%s/%s", bin, e->d_name) < 0) break;
-        remove_tree(c); free(c);
-    }
-    if (d) closedir(d);
+    each(bin, remove_tree);
     free(bin);
     return 0;
 }

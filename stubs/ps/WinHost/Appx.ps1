@@ -18,6 +18,6 @@ function Remove-AppxPackage {
 }
 
 function Remove-AppxProvisionedPackage {
-    param([switch]$Online, [Parameter(Mandatory)][string]$PackageName, [switch]$AllUsers)
+    param([switch]$Online, [Parameter(Mandatory)][string]$PackageName)
     Write-State AppxProvisionedPackage.json @(Read-State AppxProvisionedPackage.json | Where-Object PackageName -ne $PackageName)
 }

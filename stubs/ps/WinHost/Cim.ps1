@@ -2,7 +2,7 @@
 # Win32_ShadowStorage, ...). Win32_ShadowStorage's Volume is an object with the volume's DeviceID.
 
 function Get-CimInstance {
-    param([Parameter(Mandatory, Position = 0)][string]$ClassName, [string]$Filter)
+    param([Parameter(Mandatory, Position = 0)][string]$ClassName)
     foreach ($o in Read-State "$ClassName.json") {
         $o | Add-Member -NotePropertyName CimClassName -NotePropertyValue $ClassName -Force
         $o
