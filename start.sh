@@ -28,11 +28,11 @@ host() {
   local home="$root/Users/$user"
   mkdir -p "$root/Windows/Temp" "$root/Windows/System32" "$root/ProgramData" "$root/Program Files/PowerShell/7" \
     "$root/Program Files (x86)" "$home/AppData/Local/Temp" "$home/AppData/Roaming" "$home/Desktop" \
-    "$root/\$Recycle.Bin" "$root/registry" "$root/state"
+    "$root/Users/Public/Desktop" "$root/\$Recycle.Bin" "$root/registry" "$root/state"
   ln -sfn "$(command -v pwsh)" "$root/Program Files/PowerShell/7/pwsh.exe"
   export SystemRoot="$root/Windows" windir="$root/Windows" ProgramData="$root/ProgramData" \
     ProgramFiles="$root/Program Files" LOCALAPPDATA="$home/AppData/Local" APPDATA="$home/AppData/Roaming" \
-    USERPROFILE="$home" TEMP="$home/AppData/Local/Temp" TMP="$home/AppData/Local/Temp" TMPDIR="$home/AppData/Local/Temp" \
+    USERPROFILE="$home" PUBLIC="$root/Users/Public" TEMP="$home/AppData/Local/Temp" TMP="$home/AppData/Local/Temp" TMPDIR="$home/AppData/Local/Temp" \
     HOME="$home" XDG_DATA_HOME="$home/AppData/Local" MONO_REGISTRY_PATH="$root/registry" MONO_IOMAP=all \
     PATH="$here/stubs/bin:$PATH" PSModulePath="$here/stubs/ps"
   x86="ProgramFiles(x86)=$root/Program Files (x86)"   # not a shell name: passed with env

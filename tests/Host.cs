@@ -39,13 +39,13 @@ sealed class Host : IDisposable
         Root = Path.Combine(Temp, "telsanix-host-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         Home = Path.Combine(Root, "Users", "user");
         foreach (var d in new[] { @"Windows\Temp", @"Windows\System32", "ProgramData", @"Program Files\PowerShell\7", "Program Files (x86)",
-                     @"Users\user\AppData\Local\Temp", @"Users\user\AppData\Roaming", @"Users\user\Desktop", "$Recycle.Bin", "state" })
+                     @"Users\user\AppData\Local\Temp", @"Users\user\AppData\Roaming", @"Users\user\Desktop", @"Users\Public\Desktop", "$Recycle.Bin", "state" })
             Directory.CreateDirectory(P(d));
         var pwsh = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(':').Select(p => Path.Combine(p, "pwsh")).First(File.Exists);
         Sh("ln", "-s", pwsh, P(@"Program Files\PowerShell\7\pwsh.exe"));
         foreach (var (k, v) in new[] { ("SystemRoot", @"Windows"), ("windir", "Windows"), ("ProgramData", "ProgramData"), ("ProgramFiles", "Program Files"),
                      ("ProgramFiles(x86)", "Program Files (x86)"), ("LOCALAPPDATA", @"Users\user\AppData\Local"), ("APPDATA", @"Users\user\AppData\Roaming"),
-                     ("USERPROFILE", @"Users\user"), ("TEMP", @"Users\user\AppData\Local\Temp"), ("TMP", @"Users\user\AppData\Local\Temp"),
+                     ("USERPROFILE", @"Users\user"), ("PUBLIC", @"Users\Public"), ("TEMP", @"Users\user\AppData\Local\Temp"), ("TMP", @"Users\user\AppData\Local\Temp"),
                      ("TMPDIR", @"Users\user\AppData\Local\Temp"), ("XDG_DATA_HOME", @"Users\user\AppData\Local") })
             Environment.SetEnvironmentVariable(k, P(v));
     }

@@ -48,8 +48,10 @@ public class HostTests
         var b = host.Put(@"Users\user\Desktop\dir\b.bin", 50);
         Assert.Equal(0, U.ShellDelete([a, Path.GetDirectoryName(b)!], true));
         Assert.False(File.Exists(a));
-        Assert.True(File.Exists(host.P(@"$Recycle.Bin\a.bin")));
-        Assert.True(File.Exists(host.P(@"$Recycle.Bin\dir\b.bin")));
+        Assert.Matches(@"/\$R[0-9A-Z]{6}\.bin$", Assert.Single(Directory.GetFiles(host.P("$Recycle.Bin"))));
+        var dir = Assert.Single(Directory.GetDirectories(host.P("$Recycle.Bin")));   // a folder keeps no extension
+        Assert.Matches(@"/\$R[0-9A-Z]{6}$", dir);
+        Assert.True(File.Exists(Path.Combine(dir, "b.bin")));
         Assert.Equal(150, U.RecycleBinSize());
         Assert.Equal(0, U.EmptyRecycleBin());
         Assert.Equal(0, U.RecycleBinSize());

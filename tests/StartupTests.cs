@@ -37,7 +37,7 @@ public class StartupTests
         Assert.False(Find("Acme.lnk")!.Enabled);
         Startup.Delete(lnk);
         Assert.Null(Find("Acme.lnk"));
-        Assert.True(File.Exists(host.P(@"$Recycle.Bin\Acme.lnk")));
+        Assert.Matches(@"/\$R[0-9A-Z]{6}\.lnk$", Assert.Single(Directory.GetFiles(host.P("$Recycle.Bin"))));
     }
 
     static void PutTask(Host host, string rel, string author) => File.WriteAllText(host.Put(@"Windows\System32\Tasks\" + rel),

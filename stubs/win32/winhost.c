@@ -192,15 +192,30 @@ static int64_t remove_tree(const char *p)
     return unlink(p) == 0 ? 0 : E_ACCESS_DENIED;
 }
 
+/* Whether an item of the bin already has the six characters id after its "$R". */
+static int id_taken(const char *bin, const char *id)
+{
+    DIR *d = opendir(bin);
+    struct dirent *e;
+    int taken = 0;
+    while (d && !taken && (e = readdir(d))) taken = strncmp(e->d_name, "$R", 2) == 0 && strncmp(e->d_name + 2, id, 6) == 0;
+    if (d) closedir(d);
+    return taken;
+}
+
+/* Moves p into the bin renamed as Windows does: "$R", six characters unique in the bin, and p's extension
+ * (a folder keeps none). */
 static int to_bin(const char *p)
 {
     struct stat st;
     if (lstat(p, &st) != 0) return missing(p);
-    char *bin = bin_dir(), dest[PATH_MAX];
-    const char *name = strrchr(p, '/');
+    char *bin = bin_dir(), dest[PATH_MAX], id[7] = "";
+    const char *name = strrchr(p, '/'), *ext;
     name = name ? name + 1 : p;
-    snprintf(dest, sizeof dest, "%s/%s", bin, name);
-    for (int n = 2; lstat(dest, &st) == 0; n++) snprintf(dest, sizeof dest, "%s/%s (%d)", bin, name, n);
+    ext = S_ISDIR(st.st_mode) || !(ext = strrchr(name, '.')) ? "" : ext;
+    while (!*id || id_taken(bin, id))
+        for (int i = 0; i < 6; i++) id[i] = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ"[rand() % 36];
+    snprintf(dest, sizeof dest, "%s/$R%s%s", bin, id, ext);
     free(bin);
     return rename(p, dest) == 0 ? 0 : E_ACCESS_DENIED;
 }
