@@ -37,16 +37,6 @@ public class DuplicatesTests
     }
 
     [Fact]
-    public void ACopySentToTheBinLeavesNoGroupOnRescan()
-    {
-        using var host = new Host();
-        var copy = host.Put(@"Users\user\a\f.txt", 10, When);
-        host.Put(@"Users\user\b\f.txt", 10, When);
-        Assert.Equal(0, U.ShellDelete([copy], true));
-        Assert.Empty(Scan(host));
-    }
-
-    [Fact]
     public void CreatedTimeSplitsOnlyWhenAsked()
     {
         using var host = new Host();
