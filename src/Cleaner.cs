@@ -160,8 +160,8 @@ public sealed class CleanPage : Page
             }
         }, () =>
         {
-            new ReportForm(L.T("Очистка — результат"), L.F("Освобождено {0}: удалено {1}, не удалось {2}", U.Bytes(res.Sum(x => x.R.Freed)), res.Sum(x => x.R.Deleted), res.Sum(x => x.R.Failed)),
-                res.Select(x => (x.Rule.Name, L.F("{0}: удалено {1}, не удалось {2}", U.Bytes(x.R.Freed), x.R.Deleted, x.R.Failed), string.Join("; ", x.R.Errors.Take(3))))).ShowDialog(this);
+            using (var report = new ReportForm(L.T("Очистка — результат"), L.F("Освобождено {0}: удалено {1}, не удалось {2}", U.Bytes(res.Sum(x => x.R.Freed)), res.Sum(x => x.R.Deleted), res.Sum(x => x.R.Failed)),
+                res.Select(x => (x.Rule.Name, L.F("{0}: удалено {1}, не удалось {2}", U.Bytes(x.R.Freed), x.R.Deleted, x.R.Failed), string.Join("; ", x.R.Errors.Take(3)))))) report.ShowDialog(this);
             Scan();
         });
     }

@@ -200,7 +200,7 @@ public static class U
     /// <summary>
     /// This layout holds exactly one LUID_AND_ATTRIBUTES entry, matching PrivilegeCount=1.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential)]struct TOKEN_PRIVILEGES{public uint PrivilegeCount;public long Luid;public uint Attributes;}
+    [StructLayout(LayoutKind.Sequential,Pack=4)]struct TOKEN_PRIVILEGES{public uint PrivilegeCount;public long Luid;public uint Attributes;}
 
     // Одна операция оболочки над всеми путями. recycle=true — в корзину. Возвращает код SHFileOperation.
     public static int ShellDelete(IEnumerable<string> paths,bool recycle)

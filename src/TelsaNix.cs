@@ -120,7 +120,7 @@ public sealed class LeftoversPage : Page
 		// since the shell call can partly succeed. A folder removed by other means also counts as
 		// sent.
 		var left = sel.Where(x => !Directory.Exists(x.Path)).ToList();
-		new ReportForm(L.T("Остатки программ — результат"), L.F("В Корзину отправлено {0} из {1} папок, {2}", left.Count, sel.Count, U.Bytes(left.Sum(x => x.Size))) + (code != 0 ? L.F(" (код оболочки {0})", code) : ""), sel.Select(x => (x.Path, Directory.Exists(x.Path) ? L.T("не удалена") : L.T("в Корзине"), U.Bytes(x.Size)))).ShowDialog(this);
+		using (var report = new ReportForm(L.T("Остатки программ — результат"), L.F("В Корзину отправлено {0} из {1} папок, {2}", left.Count, sel.Count, U.Bytes(left.Sum(x => x.Size))) + (code != 0 ? L.F(" (код оболочки {0})", code) : ""), sel.Select(x => (x.Path, Directory.Exists(x.Path) ? L.T("не удалена") : L.T("в Корзине"), U.Bytes(x.Size))))) report.ShowDialog(this);
 		// Rescan after deleting so the list reflects what is left on disk.
 		Scan();
 	}
@@ -256,7 +256,7 @@ public sealed class DuplicatesPage : Page
 		// Same rule as for folders: a file counts as deleted when it no longer exists, whatever
 		// code the shell returned.
 		var deleted = sel.Where(f => !File.Exists(f.Path)).ToList();
-		new ReportForm(L.T("Дубликаты — результат"), L.F("В Корзину отправлено {0} из {1} файлов, {2}", deleted.Count, sel.Count, U.Bytes(deleted.Sum(f => f.Size))) + (code != 0 ? L.F(" (код оболочки {0})", code) : ""), sel.Select(f => (f.Path, File.Exists(f.Path) ? L.T("не удалён") : L.T("в Корзине"), U.Bytes(f.Size)))).ShowDialog(this);
+		using (var report = new ReportForm(L.T("Дубликаты — результат"), L.F("В Корзину отправлено {0} из {1} файлов, {2}", deleted.Count, sel.Count, U.Bytes(deleted.Sum(f => f.Size))) + (code != 0 ? L.F(" (код оболочки {0})", code) : ""), sel.Select(f => (f.Path, File.Exists(f.Path) ? L.T("не удалён") : L.T("в Корзине"), U.Bytes(f.Size))))) report.ShowDialog(this);
 		// Drop deleted files from each group, then drop groups left with one file, so later
 		// confirms and "all copies" checks see only files still on disk.
 		foreach (var g in _groups) g.RemoveAll(f => !File.Exists(f.Path));

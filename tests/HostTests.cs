@@ -1,3 +1,5 @@
+using System.Reflection;
+using System.Runtime.InteropServices;
 using Xunit;
 
 namespace GarleBex.Tests;
@@ -70,5 +72,12 @@ public class HostTests
         host.Put(@"ProgramData\outside\x.txt");
         Host.Sh("ln", "-s", host.P(@"ProgramData\outside"), host.P(@"ProgramData\root\link"));
         Assert.Equal([real], U.Glob(host.P(@"ProgramData\root") + @"\*\x.txt"));
+    }
+
+    [Fact]
+    public void TokenPrivilegesHasTheWindowsLayout()
+    {
+        var tp = typeof(U).GetNestedType("TOKEN_PRIVILEGES", BindingFlags.NonPublic)!;   // LUID_AND_ATTRIBUTES is 4-aligned
+        Assert.Equal((4, 12, 16), ((int)Marshal.OffsetOf(tp, "Luid"), (int)Marshal.OffsetOf(tp, "Attributes"), Marshal.SizeOf(tp)));
     }
 }
