@@ -1,33 +1,243 @@
 namespace GarleBex;
 
 /// <summary>
-/// One cleanup item. Scan fills Files/Dirs/Roots.
+/// Static catalogue of every cleanup rule, in display order: groups appear in the order their rules
+/// are listed, and each rule's Id is the key that tells it apart from the others. Display strings
+/// pass through L.T; path patterns never do, since they must match the file system literally.
 /// </summary>
-public sealed record Rule
+public static class Rules
 {
     /// <summary>
-    /// Strings and arrays start empty rather than null.
+    /// Shorthand factory so each catalogue entry fits on a few lines. The patterns array becomes
+    /// Patterns as given, so an entry with no patterns gets an empty array rather than null. Fields
+    /// not set here (Kind, FileMask, MinAgeDays, StopServices, KillProcesses, RequireSibling) keep
+    /// whatever defaults Rule declares unless a `with` expression sets them.
     /// </summary>
-    public string Id = "", Group = "", Name = "", Note = "";
-    public Risk Risk;
-    public bool Default = true;
+    private static Rule R(string id, string group, string name, Risk risk, bool def, string note,
+        params string[] patterns)
+        => new() { Id = id, Group = group, Name = name, Risk = risk, Default = def, Note = note, Patterns = patterns };
 
-    public RuleKind Kind;
-    public string[] Patterns = Array.Empty<string>();
-    public string FileMask = "*";
-    public int MinAgeDays;
-    public string[] StopServices = Array.Empty<string>();
-    public string[] KillProcesses = Array.Empty<string>();
-    public string? RequireSibling;
-    public string[] ExcludeContains = Array.Empty<string>();
-
-    // filled by scan
-    public List<(string Path, long Size)> Files = new();
-    public List<(string Dir, int Days)> Dirs = new();
-    public List<string> Roots = new();
     /// <summary>
-    /// A `with` copy of a Rule shares these lists with the original, since records copy fields
-    /// shallowly.
+    /// Builds a fresh list on every call, so a caller can toggle or reorder its copy without
+    /// affecting later callers. The cost is that all L.T lookups and Rule objects are rebuilt each
+    /// time, so cache the result if this is called in a loop. Rules that use `with` are copied from
+    /// the R result, which means Rule must be a record for these entries to compile.
     /// </summary>
-    public long Size; public int Count; public bool Scanned;
+    public static List<Rule> All() => new()
+    {
+        // ============================ СИСТЕМА ============================
+        R("tmp_user", L.T("Система"), L.T("Временные файлы пользователя"), Risk.Safe, true,
+            L.T("%TEMP%, файлы старше 24 ч (свежие могут использоваться запущенными программами); занятые пропускаются"),
+            @"%LOCALAPPDATA%\Temp") with { MinAgeDays = 1 },
+        R("tmp_win", L.T("Система"), L.T("Временные файлы Windows"), Risk.Safe, true,
+            L.T(@"C:\Windows\Temp, файлы старше 24 ч"),
+            @"%SystemRoot%\Temp") with { MinAgeDays = 1 },
+        R("tmp_svc", L.T("Система"), L.T("Temp служебных профилей"), Risk.Safe, true,
+            @"LocalService/NetworkService/systemprofile Temp",
+            @"%SystemRoot%\ServiceProfiles\*\AppData\Local\Temp",
+            @"%SystemRoot%\System32\config\systemprofile\AppData\Local\Temp"),
+        R("recycle", L.T("Система"), L.T("Корзина"), Risk.Safe, true, L.T("Все диски")) with { Kind = RuleKind.RecycleBin },
+        R("wu_dl", L.T("Система"), L.T("Кэш Windows Update"), Risk.Safe, true,
+            L.T(@"SoftwareDistribution\Download — скачанные обновления (служба wuauserv останавливается)"),
+            @"%SystemRoot%\SoftwareDistribution\Download") with { StopServices = new[] { "wuauserv", "bits" } },
+        R("do_cache", L.T("Система"), L.T("Кэш оптимизации доставки"), Risk.Safe, true,
+            @"Delivery Optimization (DoSvc)",
+            @"%SystemRoot%\ServiceProfiles\NetworkService\AppData\Local\Microsoft\Windows\DeliveryOptimization\Cache") with { StopServices = new[] { "DoSvc" } },
+        R("win_old", L.T("Система"), L.T("Windows.old / остатки обновлений"), Risk.Medium, false,
+            L.T(@"Предыдущая установка Windows, $Windows.~BT/~WS, $WinREAgent, $GetCurrent, $SysReset, ESD — после удаления откат обновления невозможен"),
+            @"C:\Windows.old", @"C:\$Windows.~BT", @"C:\$Windows.~WS", @"C:\$WinREAgent", @"C:\$GetCurrent", @"C:\$SysReset", @"C:\ESD\Download", @"%SystemRoot%\Panther\UnattendGC"),
+        R("drv_left", L.T("Система"), L.T("Распакованные установщики драйверов"), Risk.Safe, true,
+            L.T(@"C:\NVIDIA, C:\AMD, C:\Intel, C:\SWSetup — временные копии, которые оставляют установщики"),
+            @"C:\NVIDIA", @"C:\AMD", @"C:\Intel", @"C:\SWSetup", @"%SystemRoot%\Downloaded Program Files"),
+        R("patchcache", L.T("Система"), L.T(@"Installer\$PatchCache$ (базовые копии)"), Risk.Medium, false,
+            L.T(@"Кэш для восстановления MSI-пакетов; при удалении некоторые установщики попросят оригинальный дистрибутив"),
+            @"%SystemRoot%\Installer\$PatchCache$"),
+        R("prefetch", L.T("Система"), "Prefetch", Risk.Medium, false,
+            L.T("Ускорение запуска программ; после очистки первые запуски медленнее"),
+            @"%SystemRoot%\Prefetch") with { FileMask = "*.pf" },
+        R("fontcache", L.T("Система"), L.T("Кэш шрифтов"), Risk.Medium, false, L.T("Пересоздаётся службой FontCache"),
+            @"%SystemRoot%\ServiceProfiles\LocalService\AppData\Local\FontCache", @"%LOCALAPPDATA%\FontCache") with { StopServices = new[] { "FontCache", "FontCache3.0.0.0" } },
+        R("thumbs", L.T("Система"), L.T("Кэш эскизов и иконок Проводника"), Risk.Medium, false,
+            L.T("thumbcache_*.db, iconcache_*.db — Проводник перезапускается"),
+            @"%LOCALAPPDATA%\Microsoft\Windows\Explorer") with { Kind = RuleKind.Thumbnails, FileMask = "*cache_*.db", KillProcesses = new[] { "explorer" } },
+
+        // ============================ ЛОГИ И ДАМПЫ ============================
+        R("logs_win", L.T("Логи и дампы"), L.T("Логи Windows"), Risk.Safe, true,
+            @"C:\Windows\Logs (CBS, DISM, MoSetup, WindowsUpdate…), Panther, debug, inf\setupapi*",
+            @"%SystemRoot%\Logs", @"%SystemRoot%\Panther", @"%SystemRoot%\debug", @"%SystemRoot%\System32\LogFiles",
+            @"%ProgramData%\USOShared\Logs", @"%ProgramData%\Microsoft\Windows\WindowsUpdate\Logs") with { FileMask = "*" },
+        R("logs_inf", L.T("Логи и дампы"), L.T("Логи установки драйверов (setupapi)"), Risk.Safe, true, "",
+            @"%SystemRoot%\inf\setupapi.*.log", @"%SystemRoot%\inf\setupapi.dev.*.log") with { Kind = RuleKind.Files },
+        R("wu_db", L.T("Логи и дампы"), L.T("Сброс базы Windows Update (DataStore)"), Risk.Medium, false,
+            L.T("DataStore.edb + ESE-логи; стандартный «сброс Windows Update», теряется история обновлений в Параметрах"),
+            @"%SystemRoot%\SoftwareDistribution\DataStore") with { StopServices = new[] { "wuauserv", "bits", "UsoSvc" } },
+        R("dumps", L.T("Логи и дампы"), L.T("Дампы памяти"), Risk.Safe, true,
+            @"MEMORY.DMP, Minidump, LiveKernelReports",
+            @"%SystemRoot%\MEMORY.DMP", @"%SystemRoot%\Minidump\*.dmp", @"%SystemRoot%\LiveKernelReports\*.dmp", @"%SystemRoot%\LiveKernelReports\*\*.dmp") with { Kind = RuleKind.Files },
+        R("wer", L.T("Логи и дампы"), L.T("Отчёты об ошибках (WER)"), Risk.Safe, true,
+            @"ReportQueue, ReportArchive, CrashDumps",
+            @"%ProgramData%\Microsoft\Windows\WER\ReportQueue", @"%ProgramData%\Microsoft\Windows\WER\ReportArchive",
+            @"%ProgramData%\Microsoft\Windows\WER\Temp", @"%LOCALAPPDATA%\Microsoft\Windows\WER\ReportQueue",
+            @"%LOCALAPPDATA%\Microsoft\Windows\WER\ReportArchive", @"%LOCALAPPDATA%\CrashDumps"),
+        R("evt", L.T("Логи и дампы"), L.T("Журналы событий Windows"), Risk.Medium, false,
+            L.T("Очищаются через wevtutil, кроме Security (журнал аудита не трогается); теряется история событий")) with { Kind = RuleKind.EventLogs },
+        R("defender", L.T("Логи и дампы"), L.T("История сканирований Defender"), Risk.Medium, false,
+            L.T("Scans\\History — результаты старых проверок"),
+            @"%ProgramData%\Microsoft\Windows Defender\Scans\History\Results",
+            @"%ProgramData%\Microsoft\Windows Defender\Scans\History\CacheManager",
+            @"%ProgramData%\Microsoft\Windows Defender\Support") with { FileMask = "*" },
+        R("diag", L.T("Логи и дампы"), L.T("Диагностика и телеметрия"), Risk.Safe, true,
+            "Diagnosis, DiagTrack, SleepStudy, WDI, Diagnostics\\ETLLogs",
+            @"%ProgramData%\Microsoft\Diagnosis\ETLLogs",
+            @"%ProgramData%\Microsoft\Diagnosis\DownloadedSettings",
+            @"%SystemRoot%\System32\SleepStudy",
+            @"%SystemRoot%\System32\WDI\LogFiles",
+            @"%LOCALAPPDATA%\Microsoft\Windows\PowerShell\CommandAnalysis",
+            @"%ProgramData%\Microsoft\Windows\Power Efficiency Diagnostics") with { StopServices = new[] { "DiagTrack" } },
+
+        // ============================ ПРИВАТНОСТЬ ============================
+        R("recent", L.T("Приватность"), L.T("Недавние документы и Jump Lists"), Risk.Medium, false,
+            @"Recent, AutomaticDestinations, CustomDestinations",
+            @"%APPDATA%\Microsoft\Windows\Recent") with { FileMask = "*" },
+        R("inet", L.T("Приватность"), L.T("Кэш IE/Legacy (INetCache, INetCookies)"), Risk.Safe, true, "",
+            @"%LOCALAPPDATA%\Microsoft\Windows\INetCache", @"%LOCALAPPDATA%\Microsoft\Windows\INetCookies"),
+        R("webcache", L.T("Приватность"), "WebCache (WebCacheV01.dat)", Risk.Medium, false,
+            L.T("Занят процессом taskhostw; удаляется после его остановки"),
+            @"%LOCALAPPDATA%\Microsoft\Windows\WebCache") with { KillProcesses = new[] { "taskhostw" } },
+        R("clipsvc", L.T("Приватность"), L.T("Кэш Windows (Caches, Notifications, ThumbCacheToDelete)"), Risk.Safe, true, "",
+            @"%LOCALAPPDATA%\Microsoft\Windows\Caches", @"%LOCALAPPDATA%\Microsoft\Windows\Notifications\wpnidm",
+            @"%LOCALAPPDATA%\Microsoft\Windows\ActionCenterCache", @"%LOCALAPPDATA%\Microsoft\Windows\Explorer\ThumbCacheToDelete",
+            @"%APPDATA%\Microsoft\Windows\Themes\CachedFiles", @"%LOCALAPPDATA%\Microsoft\CLR_v4.0*\UsageLogs"),
+        R("history", L.T("Приватность"), L.T("История Проводника / Timeline (ActivitiesCache.db)"), Risk.Medium, false,
+            L.T(@"Windows\History, ConnectedDevicesPlatform — хронология активности"),
+            @"%LOCALAPPDATA%\Microsoft\Windows\History", @"%LOCALAPPDATA%\ConnectedDevicesPlatform\*\ActivitiesCache.db*"),
+        R("rdp", L.T("Приватность"), L.T("Кэш RDP (Terminal Server Client)"), Risk.Safe, true,
+            L.T("Битмап-кэш удалённого рабочего стола"), @"%LOCALAPPDATA%\Microsoft\Terminal Server Client\Cache"),
+
+        // ============================ UWP / МАГАЗИННЫЕ ПРИЛОЖЕНИЯ ============================
+        R("pkg_cache", L.T("Store-приложения"), L.T("Временные файлы приложений Store (TempState, AC\\Temp, INetCache)"), Risk.Safe, true,
+            L.T(@"LocalCache намеренно не трогается: для Desktop-Bridge приложений (WhatsApp, Telegram, Teams) это их настоящий AppData"),
+            @"%LOCALAPPDATA%\Packages\*\TempState",
+            @"%LOCALAPPDATA%\Packages\*\AC\INetCache", @"%LOCALAPPDATA%\Packages\*\AC\Temp", @"%LOCALAPPDATA%\Packages\*\AC\INetCookies",
+            @"%LOCALAPPDATA%\Packages\*\LocalCache\Local\Temp",
+            @"%LOCALAPPDATA%\Packages\*\LocalCache\Local\Microsoft\Windows\INetCache",
+            @"%LOCALAPPDATA%\Packages\*\LocalCache\Local\npm-cache"),
+        R("pkg_webview", L.T("Store-приложения"), L.T("Кэш WebView2 внутри приложений (Teams, WhatsApp, Outlook…)"), Risk.Safe, true,
+            "EBWebView\\Default\\{Cache,Code Cache,GPUCache}, GrShaderCache",
+            @"%LOCALAPPDATA%\Packages\*\LocalCache\EBWebView\Default\Cache",
+            @"%LOCALAPPDATA%\Packages\*\LocalCache\EBWebView\Default\Code Cache",
+            @"%LOCALAPPDATA%\Packages\*\LocalCache\EBWebView\Default\GPUCache",
+            @"%LOCALAPPDATA%\Packages\*\LocalCache\EBWebView\GrShaderCache",
+            @"%LOCALAPPDATA%\Packages\*\LocalCache\EBWebView\ShaderCache",
+            @"%LOCALAPPDATA%\Packages\*\LocalCache\*\*\EBWebView\Default\Cache",
+            @"%LOCALAPPDATA%\Packages\*\LocalCache\*\*\EBWebView\Default\Code Cache",
+            @"%LOCALAPPDATA%\Packages\*\LocalCache\*\*\EBWebView\Default\GPUCache",
+            @"%LOCALAPPDATA%\Packages\*\LocalCache\*\*\EBWebView\GrShaderCache",
+            @"%LOCALAPPDATA%\Packages\*\LocalState\EBWebView\Default\Cache",
+            @"%LOCALAPPDATA%\Packages\*\LocalState\EBWebView\Default\Code Cache",
+            @"%LOCALAPPDATA%\Packages\*\LocalState\EBWebView\Default\GPUCache",
+            @"%LOCALAPPDATA%\*\EBWebView\Default\Cache", @"%LOCALAPPDATA%\*\EBWebView\Default\Code Cache",
+            @"%LOCALAPPDATA%\*\*\EBWebView\Default\Cache", @"%LOCALAPPDATA%\*\*\EBWebView\Default\Code Cache"),
+        R("pkg_logs", L.T("Store-приложения"), L.T("Логи Teams / Store-приложений"), Risk.Safe, true, "",
+            @"%LOCALAPPDATA%\Packages\MSTeams_*\LocalCache\Microsoft\MSTeams\Logs",
+            @"%LOCALAPPDATA%\Packages\*\LocalState\Logs",
+            @"%LOCALAPPDATA%\Packages\*\LocalState\DiagOutputDir"),
+
+        // ============================ ВИДЕОКАРТЫ ============================
+        R("gpu_nv", L.T("GPU-кэши"), "NVIDIA DXCache / GLCache / NV_Cache", Risk.Safe, true,
+            L.T("Шейдеры пересобираются при запуске игр"),
+            @"%LOCALAPPDATA%\NVIDIA\DXCache", @"%LOCALAPPDATA%\NVIDIA\GLCache", @"%LOCALAPPDATA%\NVIDIA Corporation\NV_Cache", @"%ProgramData%\NVIDIA Corporation\NV_Cache", @"%LOCALAPPDATA%\NVIDIA\OptixCache"),
+        R("gpu_nvinst", L.T("GPU-кэши"), "NVIDIA Installer2 / Downloader", Risk.Medium, false,
+            L.T("Распакованные пакеты драйверов — нужны только для «восстановить/откатить» в GeForce"),
+            @"%ProgramData%\NVIDIA Corporation\Installer2", @"%ProgramData%\NVIDIA Corporation\Downloader", @"%ProgramData%\NVIDIA\Downloader"),
+        R("gpu_amd", L.T("GPU-кэши"), "AMD DxCache / GLCache", Risk.Safe, true, "",
+            @"%LOCALAPPDATA%\AMD\DxCache", @"%LOCALAPPDATA%\AMD\GLCache", @"%LOCALAPPDATA%\AMD\DxcCache", @"%LOCALAPPDATA%\AMD\VkCache"),
+        R("gpu_intel", L.T("GPU-кэши"), "Intel ShaderCache", Risk.Safe, true, "", @"%LOCALAPPDATA%\Intel\ShaderCache"),
+        R("gpu_d3d", L.T("GPU-кэши"), "D3DSCache / DirectX shader cache", Risk.Safe, true, "", @"%LOCALAPPDATA%\D3DSCache"),
+        R("steam_sh", L.T("GPU-кэши"), "Steam shadercache / htmlcache", Risk.Safe, true, "",
+            @"%ProgramFiles(x86)%\Steam\steamapps\shadercache", @"%LOCALAPPDATA%\Steam\htmlcache"),
+
+        // ============================ БРАУЗЕРЫ ============================
+        R("chromium", L.T("Браузеры"), L.T("Chromium-браузеры: кэш"), Risk.Safe, true,
+            L.T("Chrome, Edge, Brave, Opera, Vivaldi, Yandex — Cache, Code Cache, GPUCache, ShaderCache (не трогает пароли/историю)"),
+            // profile-level main cache folders
+            @"%LOCALAPPDATA%\Google\Chrome\User Data\*\Cache", @"%LOCALAPPDATA%\Google\Chrome\User Data\*\Code Cache",
+            @"%LOCALAPPDATA%\Google\Chrome\User Data\*\GPUCache", @"%LOCALAPPDATA%\Google\Chrome\User Data\*\DawnCache",
+            @"%LOCALAPPDATA%\Google\Chrome\User Data\*\DawnGraphiteCache", @"%LOCALAPPDATA%\Google\Chrome\User Data\*\DawnWebGPUCache",
+            @"%LOCALAPPDATA%\Google\Chrome\User Data\ShaderCache", @"%LOCALAPPDATA%\Google\Chrome\User Data\GrShaderCache", @"%LOCALAPPDATA%\Google\Chrome\User Data\GraphiteDawnCache",
+            @"%LOCALAPPDATA%\Microsoft\Edge\User Data\*\Cache", @"%LOCALAPPDATA%\Microsoft\Edge\User Data\*\Code Cache",
+            @"%LOCALAPPDATA%\Microsoft\Edge\User Data\*\GPUCache", @"%LOCALAPPDATA%\Microsoft\Edge\User Data\*\DawnCache",
+            @"%LOCALAPPDATA%\Microsoft\Edge\User Data\ShaderCache", @"%LOCALAPPDATA%\Microsoft\Edge\User Data\GrShaderCache", @"%LOCALAPPDATA%\Microsoft\Edge\User Data\GraphiteDawnCache",
+            @"%LOCALAPPDATA%\BraveSoftware\Brave-Browser\User Data\*\Cache", @"%LOCALAPPDATA%\BraveSoftware\Brave-Browser\User Data\*\Code Cache",
+            @"%LOCALAPPDATA%\BraveSoftware\Brave-Browser\User Data\*\GPUCache", @"%LOCALAPPDATA%\BraveSoftware\Brave-Browser\User Data\GrShaderCache",
+            @"%LOCALAPPDATA%\Opera Software\*\Cache", @"%LOCALAPPDATA%\Opera Software\*\System Cache", @"%LOCALAPPDATA%\Opera Software\*\Default\Cache", @"%APPDATA%\Opera Software\*\Default\Code Cache", @"%APPDATA%\Opera Software\*\Default\GPUCache", @"%APPDATA%\Opera Software\*\GrShaderCache", @"%APPDATA%\Opera Software\*\ShaderCache",
+            @"%LOCALAPPDATA%\Vivaldi\User Data\*\Cache", @"%LOCALAPPDATA%\Vivaldi\User Data\*\Code Cache", @"%LOCALAPPDATA%\Vivaldi\User Data\*\GPUCache",
+            @"%LOCALAPPDATA%\Yandex\YandexBrowser\User Data\*\Cache", @"%LOCALAPPDATA%\Yandex\YandexBrowser\User Data\*\Code Cache", @"%LOCALAPPDATA%\Yandex\YandexBrowser\User Data\*\GPUCache"),
+        R("chromium_sw", L.T("Браузеры"), L.T("Chromium-браузеры: Service Worker CacheStorage"), Risk.Medium, false,
+            L.T("Офлайн-данные PWA/сайтов (у Chrome здесь ~1 ГБ); сайты перекачают при открытии"),
+            @"%LOCALAPPDATA%\Google\Chrome\User Data\*\Service Worker\CacheStorage",
+            @"%LOCALAPPDATA%\Google\Chrome\User Data\*\Service Worker\ScriptCache",
+            @"%LOCALAPPDATA%\Microsoft\Edge\User Data\*\Service Worker\CacheStorage",
+            @"%LOCALAPPDATA%\BraveSoftware\Brave-Browser\User Data\*\Service Worker\CacheStorage",
+            @"%LOCALAPPDATA%\Vivaldi\User Data\*\Service Worker\CacheStorage",
+            @"%LOCALAPPDATA%\Yandex\YandexBrowser\User Data\*\Service Worker\CacheStorage"),
+        R("firefox", L.T("Браузеры"), "Firefox: cache2, startupCache", Risk.Safe, true, "",
+            @"%LOCALAPPDATA%\Mozilla\Firefox\Profiles\*\cache2", @"%LOCALAPPDATA%\Mozilla\Firefox\Profiles\*\startupCache", @"%LOCALAPPDATA%\Mozilla\Firefox\Profiles\*\jumpListCache", @"%APPDATA%\Mozilla\Firefox\Profiles\*\shader-cache"),
+
+        // ============================ ПРИЛОЖЕНИЯ И ФРЕЙМВОРКИ ============================
+        R("electron", L.T("Приложения"), L.T("Electron-приложения: кэши"), Risk.Safe, true,
+            L.T("Discord, Slack, Claude, Obsidian, Hermes, BiP… — папки Cache/GPUCache рядом с «Code Cache» (сигнатура Electron/Chromium)"),
+            @"%APPDATA%\*\Cache", @"%APPDATA%\*\GPUCache", @"%APPDATA%\*\DawnCache", @"%APPDATA%\*\DawnGraphiteCache",
+            @"%APPDATA%\*\DawnWebGPUCache", @"%LOCALAPPDATA%\*\Cache", @"%LOCALAPPDATA%\*\GPUCache", @"%LOCALAPPDATA%\*\DawnCache") with { RequireSibling = "Code Cache" },
+        R("electron_cc", L.T("Приложения"), L.T("Electron-приложения: Code Cache"), Risk.Safe, true,
+            L.T("Скомпилированный JS — пересоздаётся при запуске"),
+            @"%APPDATA%\*\Code Cache", @"%LOCALAPPDATA%\*\Code Cache"),
+        R("vscode", L.T("Приложения"), "VS Code: CachedData, CachedExtensionVSIXs, logs", Risk.Safe, true, "",
+            @"%APPDATA%\Code\CachedData", @"%APPDATA%\Code\CachedExtensionVSIXs", @"%APPDATA%\Code\logs"),
+        R("telegram", L.T("Приложения"), L.T("Telegram Desktop: кэш медиа"), Risk.Safe, true,
+            L.T("tdata\\user_data*\\cache (медиа перекачается при открытии чата)"),
+            @"%APPDATA%\Telegram Desktop\tdata\user_data*\cache", @"%APPDATA%\Telegram Desktop\tdata\user_data*\media_cache"),
+        R("spotify", L.T("Приложения"), "Spotify: Storage", Risk.Safe, true, "",
+            @"%LOCALAPPDATA%\Spotify\Storage", @"%LOCALAPPDATA%\Spotify\Data"),
+        R("teams_classic", L.T("Приложения"), L.T("Teams (классический): кэши"), Risk.Safe, true, "",
+            @"%APPDATA%\Microsoft\Teams\Cache", @"%APPDATA%\Microsoft\Teams\Code Cache", @"%APPDATA%\Microsoft\Teams\GPUCache",
+            @"%APPDATA%\Microsoft\Teams\tmp", @"%APPDATA%\Microsoft\Teams\Service Worker\CacheStorage", @"%APPDATA%\Microsoft\Teams\logs"),
+        R("office_cache", L.T("Приложения"), L.T("Office: кэш документов (OfficeFileCache)"), Risk.Medium, false,
+            L.T("Центр отправки Office; закройте Office — несохранённые в облако правки могут потеряться"),
+            @"%LOCALAPPDATA%\Microsoft\Office\16.0\OfficeFileCache", @"%LOCALAPPDATA%\Microsoft\Office\16.0\Lync\Tracing",
+            @"%LOCALAPPDATA%\Microsoft\Office\OTele"),
+        R("java", L.T("Приложения"), "Java: Deployment cache", Risk.Safe, true, "",
+            @"%LOCALAPPDATA%\Sun\Java\Deployment\cache", @"%APPDATA%\Sun\Java\Deployment\cache"),
+        R("adobe", L.T("Приложения"), "Adobe: Media Cache", Risk.Safe, true, L.T("Premiere/After Effects пересоздадут"),
+            @"%APPDATA%\Adobe\Common\Media Cache Files", @"%APPDATA%\Adobe\Common\Media Cache", @"%APPDATA%\Adobe\Common\Peak Files"),
+        R("onedrive", L.T("Приложения"), L.T("OneDrive / Dropbox: логи и кэш"), Risk.Safe, true, "",
+            @"%LOCALAPPDATA%\Microsoft\OneDrive\logs", @"%USERPROFILE%\Dropbox\.dropbox.cache", @"%LOCALAPPDATA%\Dropbox\logs"),
+        R("squirrel", L.T("Приложения"), L.T("Squirrel-установщики (SquirrelTemp, старые версии app-*)"), Risk.Safe, true,
+            L.T("Остатки апдейтеров Discord/Teams/Slack"), @"%LOCALAPPDATA%\SquirrelTemp"),
+        R("winget", L.T("Приложения"), L.T("WinGet: скачанные установщики"), Risk.Safe, true, "",
+            @"%LOCALAPPDATA%\Microsoft\WinGet\*\Installers", @"%TEMP%\WinGet"),
+        R("pkg_cache_vs", L.T("Приложения"), @"ProgramData\Package Cache (VS, VC++ Redist, .NET)", Risk.High, false,
+            L.T(@"Установщики для «Изменить/Восстановить» в Visual Studio и рантаймах; после удаления ремонт попросит скачать заново"),
+            @"%ProgramData%\Package Cache"),
+
+        // ============================ РАЗРАБОТЧИК ============================
+        R("nuget", L.T("Разработка"), "NuGet: packages", Risk.Safe, false,
+            L.T("~/.nuget/packages — восстанавливается dotnet restore"),
+            @"%USERPROFILE%\.nuget\packages", @"%LOCALAPPDATA%\NuGet\v3-cache", @"%LOCALAPPDATA%\NuGet\plugins-cache", @"%LOCALAPPDATA%\Temp\NuGetScratch"),
+        R("gradle", L.T("Разработка"), "Gradle: caches, daemon logs", Risk.Safe, false, "~/.gradle/caches",
+            @"%USERPROFILE%\.gradle\caches", @"%USERPROFILE%\.gradle\daemon", @"%USERPROFILE%\.gradle\wrapper\dists"),
+        R("npm", L.T("Разработка"), "npm / yarn / pnpm cache", Risk.Safe, false, "",
+            @"%LOCALAPPDATA%\npm-cache", @"%LOCALAPPDATA%\Yarn\Cache", @"%LOCALAPPDATA%\pnpm\store", @"%LOCALAPPDATA%\pnpm-cache", @"%LOCALAPPDATA%\node-gyp\Cache"),
+        R("pip", L.T("Разработка"), "pip / uv / conda cache", Risk.Safe, false, "",
+            @"%LOCALAPPDATA%\pip\Cache", @"%LOCALAPPDATA%\uv\cache", @"%USERPROFILE%\.conda\pkgs", @"%LOCALAPPDATA%\Temp\pip-*"),
+        R("vs", L.T("Разработка"), L.T("Visual Studio / JetBrains / Android кэши"), Risk.Safe, false,
+            "ComponentModelCache, JetBrains caches, Android Studio caches, Gradle build cache",
+            @"%LOCALAPPDATA%\Microsoft\VisualStudio\*\ComponentModelCache", @"%LOCALAPPDATA%\Microsoft\VisualStudio\*\Extensions\*\Cache",
+            @"%LOCALAPPDATA%\JetBrains\*\caches", @"%LOCALAPPDATA%\JetBrains\*\log", @"%LOCALAPPDATA%\Google\AndroidStudio*\caches", @"%LOCALAPPDATA%\Google\AndroidStudio*\log", @"%LOCALAPPDATA%\Microsoft\vs\*\cache"),
+        R("cargo_go", L.T("Разработка"), "Cargo / Go build cache", Risk.Safe, false, "",
+            @"%USERPROFILE%\.cargo\registry\cache", @"%LOCALAPPDATA%\go-build"),
+        R("docker", L.T("Разработка"), L.T("Docker Desktop логи"), Risk.Safe, false, "", @"%LOCALAPPDATA%\Docker\log"),
+        R("hfcache", L.T("Разработка"), L.T("Кэш моделей ИИ (~/.cache: HuggingFace, torch, gigaam…)"), Risk.Medium, false,
+            L.T(@"Модели перекачаются при следующем запуске — это гигабайты"), @"%USERPROFILE%\.cache"),
+    };
 }
