@@ -93,10 +93,10 @@ static class Cli
                 {
                     string root = a.Length > 3 ? a[3] : @"C:\";
                     long min = (a.Length > 4 ? long.Parse(a[4]) : 1L) * 1024 * 1024;
-                    bool word = a.Length > 5 ? a[5] != "0" : true;            // a[5]: include Word autosaves (default on)
-                    bool hashid = a.Length > 6 && a[6] == "1";                 // a[6]: byte overlap vs fresh XXH64 of the whole file
-                    bool dbg = a.Length > 7 && a[7] == "1";                    // a[7]: emit the dbg_* line protocol
-                    var groups = Duplicates.Scan([root], min, word, hashid, dbg, ct, s => sb.AppendLine("  .. " + s));
+                    bool created = a.Length > 5 ? a[5] != "0" : true;         // a[5]: match creation time too (default on)
+                    bool content = a.Length > 6 && a[6] == "1";                // a[6]: compare content by the XXH64 of the whole file
+                    bool includeSystem = a.Length > 7 && a[7] == "1";          // a[7]: include Windows and Program Files
+                    var groups = Duplicates.Scan([root], min, created, content, includeSystem, ct, s => sb.AppendLine("  .. " + s));
                     foreach (var g in groups.Take(60))
                     {
                         sb.AppendLine($"GROUP {g.Count} x {g[0].Size}");
@@ -199,7 +199,7 @@ static class Cli
             Cleaner.Scan(rule, CancellationToken.None);
             // Both patterns match, but plain.txt was just written and old.log was backdated 10
             // days. With MinAgeDays = 5, only old.log may be kept.
-            Check("MinAgeDays keeps only old file", rule.Files.Count == 1 && rule.Files[0].Item1.EndsWith("old.log"));
+            Check("MinAgeDays keeps only old file", rule.Files.Count == 1 && rule.Files[0].Path.EndsWith("old.log"));
 
             var m = U.Glob(root + @"\*\b\*.txt");
             // deep.txt sits under a\b\c, so a single wildcard segment followed by b must not match
@@ -214,7 +214,7 @@ static class Cli
             sb.AppendLine($"  scanned files={rule.Count} dirs={rule.Dirs.Count} size={rule.Size}");
             // 9 = plain.txt, readonly, hiddensys, deep, long, device, old.log, locked + foreign (admin only)
             Check("scan counts files (incl. long path, device name, locked)", rule.Count == (admin ? 9 : 8));
-            Check("scan does not count junction content", !rule.Files.Any(f => f.Item1.Contains("keep.txt")));
+            Check("scan does not count junction content", !rule.Files.Any(f => f.Path.Contains("keep.txt")));
 
             var res = Cleaner.Clean(rule, CancellationToken.None);
             sb.AppendLine($"  clean deleted={res.Deleted} failed={res.Failed} freed={res.Freed}");
@@ -257,9 +257,9 @@ static class Cli
             // The numeric column starts descending, so 100, 20, 5 gives c, b, a. A second click
             // must flip the order, and it would not flip if the handler were attached twice.
             m.Invoke(lv, [new ColumnClickEventArgs(1)]);
-            bool base1 = lv.Items[0].Text == "c" && lv.Items[2].Text == "a";
+            bool descending = lv.Items[0].Text == "c" && lv.Items[2].Text == "a";
             var st = UI.SortState(lv);
-            Check("header click on numeric column sorts descending", base1 && st.Col == 1 && st.Desc);
+            Check("header click on numeric column sorts descending", descending && st.Col == 1 && st.Desc);
             m.Invoke(lv, [new ColumnClickEventArgs(1)]);
             st = UI.SortState(lv);
             Check("second click toggles to ascending (handler attached exactly once)", lv.Items[0].Text == "a" && lv.Items[2].Text == "c" && st.Col == 1 && st.Desc == false);
