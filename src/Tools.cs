@@ -83,8 +83,7 @@ public static class Tools
     {
         // Published is the oemNN.inf name that pnputil expects. With force, pnputil removes the
         // package even if devices still use it.
-        var r = U.Run("pnputil.exe", "/delete-driver " + d.Published + (force ? " /force" : ""), ct);
-        return r;
+        return U.Run("pnputil.exe", "/delete-driver " + d.Published + (force ? " /force" : ""), ct);
     }
 
     /* ===== 2. Установщики в C:\Windows\Installer ===== */
@@ -155,12 +154,12 @@ public static class Tools
             dynamic inst = Activator.CreateInstance(t)!;
             // Mode 0 opens the summary stream read-only.
             dynamic s = inst.SummaryInformation(path, 0);
+            string subject = "";
+            try { subject = (string)s.Property(3); } catch { } // PID_SUBJECT
             string title = "";
-            try { title = (string)s.Property(3); } catch { } // PID_SUBJECT
-            string subj = "";
-            try { subj = (string)s.Property(2); } catch { } // PID_TITLE
+            try { title = (string)s.Property(2); } catch { } // PID_TITLE
             // Subject is preferred. An empty string from both, or a COM failure, gives "".
-            return title.Length > 0 ? title : subj;
+            return subject.Length > 0 ? subject : title;
         }
         catch { return ""; }
     }
@@ -277,7 +276,7 @@ public static class Tools
         return L.F("удалено файлов индекса: {0}; служба WSearch перезапущена, индекс перестраивается", n);
     }
 
-    /* ===== TOOLS+ ===== */
+    /* ===== 8. Crash dumps, hibernation type ===== */
 
     /// <summary>Варианты значения CrashDumpEnabled с их смыслом.</summary>
     public static (int Value, string Label)[] DumpKinds => new[]
