@@ -119,8 +119,8 @@ public sealed class LeftoversPage : Page
 		// Success is judged by whether the folder still exists, not by the shell return code,
 		// since the shell call can partly succeed. A folder removed by other means also counts as
 		// sent.
-		var left = sel.Where(x => !Directory.Exists(x.Path)).ToList();
-		using (var report = new ReportForm(L.T("Остатки программ — результат"), L.F("В Корзину отправлено {0} из {1} папок, {2}", left.Count, sel.Count, U.Bytes(left.Sum(x => x.Size))) + (code != 0 ? L.F(" (код оболочки {0})", code) : ""), sel.Select(x => (x.Path, Directory.Exists(x.Path) ? L.T("не удалена") : L.T("в Корзине"), U.Bytes(x.Size))))) report.ShowDialog(this);
+		var sent = sel.Where(x => !Directory.Exists(x.Path)).ToList();
+		using (var report = new ReportForm(L.T("Остатки программ — результат"), L.F("В Корзину отправлено {0} из {1} папок, {2}", sent.Count, sel.Count, U.Bytes(sent.Sum(x => x.Size))) + (code != 0 ? L.F(" (код оболочки {0})", code) : ""), sel.Select(x => (x.Path, Directory.Exists(x.Path) ? L.T("не удалена") : L.T("в Корзине"), U.Bytes(x.Size))))) report.ShowDialog(this);
 		// Rescan after deleting so the list reflects what is left on disk.
 		Scan();
 	}
