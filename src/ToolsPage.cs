@@ -106,7 +106,7 @@ public sealed class ToolsPage : Page
             UI.Btn(L.T("Включить"), (_,_) => Compact("always")), UI.Btn(L.T("Выключить"), (_,_) => Compact("never"))));
         stack.Controls.Add(Row(_idx, UI.Btn(L.T("Перестроить индекс поиска"), (_,_) => RebuildIndex()),
             UI.Lbl(L.T("Служба WSearch перезапускается, индекс строится заново в фоне."), "muted")));
-        _dump.Items.AddRange(Tools.DumpKinds.Select(k => (object)k.Label).ToArray());
+        _dump.Items.AddRange(Tools.DumpKinds.Select(k => k.Label).ToArray());
         stack.Controls.Add(Row(UI.Lbl(L.T("Дамп памяти при BSOD:"), null), _dump, UI.Btn(L.T("Применить"), (_,_) => ApplyDump()),
             UI.Lbl(L.T("«малый» = 256 КБ Minidump вместо MEMORY.DMP размером с ОЗУ."), "muted")));
         outer.Controls.Add(stack, 0, 1);
@@ -265,7 +265,7 @@ public sealed class ToolsPage : Page
 
     void DelDrivers()
     {
-        // The checked packages and the force flag (243) are captured on the UI thread before the
+        // The checked packages and the force flag are captured on the UI thread before the
         // background loop starts, so later changes to the checkboxes do not affect the running
         // deletion.
         var sel = _drv.CheckedItems.Cast<ListViewItem>().Select(i => (DriverPkg)i.Tag!).ToList();

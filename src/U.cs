@@ -156,7 +156,7 @@ public static class U
         // Share mode 7 is read, write and delete, so other open handles do not block this one;
         // BACKUP_SEMANTICS is needed to open a directory at all and lets SeBackup/SeRestore bypass
         // the ACL.
-        var h=CreateFileW(path,0x10000/*DELETE*/,7,IntPtr.Zero,3/*OPEN_EXISTING*/,0x02000000/*BACKUP_SEMANTICS*/|0x04000000/*DELETE_ON_CLOSE*/|(dir?0u:0x80u/*NORMAL*/),IntPtr.Zero);
+        var h=CreateFileW(path,0x10000/*DELETE*/,7,IntPtr.Zero,3/*OPEN_EXISTING*/,0x02000000/*BACKUP_SEMANTICS*/|0x04000000/*DELETE_ON_CLOSE*/|(dir?0u:FILE_ATTRIBUTE_NORMAL),IntPtr.Zero);
         if(h==IntPtr.Zero||h==new IntPtr(-1))return false;
         CloseHandle(h);
         // Existence is checked under both the wide and the plain form, because a handle that opens
