@@ -13,12 +13,12 @@ public sealed class AppxPage : Page
     private List<AppxItem> _items = [];
     public AppxPage()
     {
-        _bDel = UI.Btn(L.T("Удалить отмеченные"), (_, _) => Remove(), false, 0);
+        _bDel = UI.Btn(L.T("Удалить отмеченные"), (_, _) => Remove());
         Bar.Controls.AddRange([
-            UI.Btn(L.T("Обновить"), (_, _) => LoadApps(), true, 0),
+            UI.Btn(L.T("Обновить"), (_, _) => LoadApps(), true),
             UI.Btn(L.T("Отметить рекомендуемые"), (_, _) =>
-            { foreach (ListViewItem it in _lv.Items) it.Checked = ((AppxItem)it.Tag!).Recommend.Length > 0; }, false, 0),
-            UI.Btn(L.T("Снять всё"), (_, _) => { foreach (ListViewItem it in _lv.Items) it.Checked = false; }, false, 0),
+            { foreach (ListViewItem it in _lv.Items) it.Checked = ((AppxItem)it.Tag!).Recommend.Length > 0; }),
+            UI.Btn(L.T("Снять всё"), (_, _) => { foreach (ListViewItem it in _lv.Items) it.Checked = false; }),
             _bDel, Status]);
         // Marks the size column for numeric sorting; UI.Num stores the raw byte count alongside
         // the formatted text.
@@ -59,7 +59,7 @@ public sealed class AppxPage : Page
         var sel = _lv.CheckedItems.Cast<ListViewItem>().Select(i => (AppxItem)i.Tag!).Where(a => !a.NonRemovable).ToList();
         if (sel.Count == 0) return;
         if (!UI.Confirm(this, L.F("Удалить {0} пакет(ов) для всех пользователей (и из предустановки)?\n\n", sel.Count)
-               + string.Join("\n", sel.Select(a => a.Name)), null)) return;
+               + string.Join("\n", sel.Select(a => a.Name)))) return;
         _bDel.Enabled = false;
         RunBg(ct =>
         {

@@ -144,7 +144,7 @@ static class Cli
             {
                 // Leftovers from an earlier interrupted run are removed with cmd rmdir, and any
                 // failure is ignored. The directory creation below then starts from a fresh tree.
-                try { U.Run("cmd.exe", "/c rmdir /s /q \"" + d + "\"", default, null, false); } catch { }
+                try { U.Run("cmd.exe", "/c rmdir /s /q \"" + d + "\""); } catch { }
             }
 
         Directory.CreateDirectory(Path.Combine(root, "a", "b", "c"));
@@ -176,7 +176,7 @@ static class Cli
         File.WriteAllText(Path.Combine(outside, "keep.txt"), "must survive");
         // The junction points at a sibling directory outside root. Glob, scan and clean must all
         // stop at it: keep.txt must survive and the link itself must remain.
-        U.Run("cmd.exe", $"/c mklink /J \"{Path.Combine(root, "link")}\" \"{outside}\"", default, null, false);
+        U.Run("cmd.exe", $"/c mklink /J \"{Path.Combine(root, "link")}\" \"{outside}\"");
 
         string lck = Path.Combine(root, "locked.txt");
         File.WriteAllText(lck, "x");
@@ -191,8 +191,8 @@ static class Cli
                 File.WriteAllText(foreign, "x");
                 // SID S-1-5-18 is LocalSystem. Removing inheritance leaves only SYSTEM with full
                 // access, so deletion has to succeed without a grant for the current user.
-                U.Run("icacls.exe", $"\"{foreign}\" /setowner *S-1-5-18 /Q", default, null, true);
-                U.Run("icacls.exe", $"\"{foreign}\" /inheritance:r /grant *S-1-5-18:F /Q", default, null, true);
+                U.Run("icacls.exe", $"\"{foreign}\" /setowner *S-1-5-18 /Q", oem: true);
+                U.Run("icacls.exe", $"\"{foreign}\" /inheritance:r /grant *S-1-5-18:F /Q", oem: true);
             }
 
             var rule = new Rule { Id = "t_age", Name = "age", Kind = RuleKind.Files, Patterns = [root + @"\*.log", Path.Combine(root, "plain.txt")], MinAgeDays = 5 };
@@ -234,7 +234,7 @@ static class Cli
             else sb.AppendLine("SKIP foreign-owner test (not admin)");
         }
         finally { hold.Close(); }
-        try { U.Run("cmd.exe", $"/c rmdir /s /q \"{root}\" & rmdir /s /q \"{outside}\"", default, null, false); } catch { }
+        try { U.Run("cmd.exe", $"/c rmdir /s /q \"{root}\" & rmdir /s /q \"{outside}\""); } catch { }
 
         // A ListView is created but never shown; its handle is forced before items are added and sorted.
         try

@@ -54,12 +54,12 @@ public sealed class LeftoversPage : Page
 	List<Leftover> _items = [];
 	public LeftoversPage()
 	{
-		_bDel = UI.Btn(L.T("Удалить отмеченные в Корзину"), (_, _) => Delete(), false, 0);
+		_bDel = UI.Btn(L.T("Удалить отмеченные в Корзину"), (_, _) => Delete());
 		Bar.Controls.AddRange([
-			UI.Btn(L.T("Сканировать"), (_, _) => Scan(), true, 0),
-			UI.Lbl(L.T("считать остатком, если не менялась дней:"), null), _days,
-			UI.Btn(L.T("Отметить вероятные остатки"), (_, _) => { foreach (ListViewItem i in _lv.Items) i.Checked = ((Leftover)i.Tag!).Candidate; }, false, 0),
-			UI.Btn(L.T("Снять всё"), (_, _) => { foreach (ListViewItem i in _lv.Items) i.Checked = false; }, false, 0),
+			UI.Btn(L.T("Сканировать"), (_, _) => Scan(), true),
+			UI.Lbl(L.T("считать остатком, если не менялась дней:")), _days,
+			UI.Btn(L.T("Отметить вероятные остатки"), (_, _) => { foreach (ListViewItem i in _lv.Items) i.Checked = ((Leftover)i.Tag!).Candidate; }),
+			UI.Btn(L.T("Снять всё"), (_, _) => { foreach (ListViewItem i in _lv.Items) i.Checked = false; }),
 			_bDel, Status,
 		]);
 		var note = new Label
@@ -114,7 +114,7 @@ public sealed class LeftoversPage : Page
 		if (sel.Count == 0) return;
 		// The prompt lists at most 12 paths, then an ellipsis, so a large selection still fits in
 		// the dialog.
-		if (!UI.Confirm(this, L.F("Отправить в Корзину {0} папок ({1})?\n\n", sel.Count, U.Bytes(sel.Sum(x => x.Size))) + string.Join("\n", sel.Take(12).Select(x => x.Path)) + (sel.Count > 12 ? "\n…" : ""), null)) return;
+		if (!UI.Confirm(this, L.F("Отправить в Корзину {0} папок ({1})?\n\n", sel.Count, U.Bytes(sel.Sum(x => x.Size))) + string.Join("\n", sel.Take(12).Select(x => x.Path)) + (sel.Count > 12 ? "\n…" : ""))) return;
 		int code = U.ShellDelete(sel.Select(x => x.Path), true);
 		// Success is judged by whether the folder still exists, not by the shell return code,
 		// since the shell call can partly succeed. A folder removed by other means also counts as
@@ -145,15 +145,15 @@ public sealed class DuplicatesPage : Page
 			cb.Tag = d.Name;
 			_drives.Controls.Add(cb);
 		}
-		_bScan = UI.Btn(L.T("Сканировать"), (_, _) => Scan(), true, 0);
-		_bStop = UI.Btn(L.T("Стоп"), (_, _) => CancelWork(), false, 0);
+		_bScan = UI.Btn(L.T("Сканировать"), (_, _) => Scan(), true);
+		_bStop = UI.Btn(L.T("Стоп"), (_, _) => CancelWork());
 		_bStop.Enabled = false;
-		_bDel = UI.Btn(L.T("Удалить отмеченные в Корзину"), (_, _) => Delete(), false, 0);
+		_bDel = UI.Btn(L.T("Удалить отмеченные в Корзину"), (_, _) => Delete());
 		Bar.Controls.AddRange([
-			_bScan, _bStop, UI.Lbl(L.T("Диски:"), null), _drives,
-			UI.Btn(L.T("Папка…"), (_, _) => AddFolder(), false, 0), UI.Lbl(L.T("мин. размер, МБ:"), null), _min, _created, _content, _sys,
-			UI.Btn(L.T("Отметить копии (оставить первую в группе)"), (_, _) => MarkCopies(), false, 0),
-			UI.Btn(L.T("Снять всё"), (_, _) => { foreach (ListViewItem i in _lv.Items) i.Checked = false; }, false, 0),
+			_bScan, _bStop, UI.Lbl(L.T("Диски:")), _drives,
+			UI.Btn(L.T("Папка…"), (_, _) => AddFolder()), UI.Lbl(L.T("мин. размер, МБ:")), _min, _created, _content, _sys,
+			UI.Btn(L.T("Отметить копии (оставить первую в группе)"), (_, _) => MarkCopies()),
+			UI.Btn(L.T("Снять всё"), (_, _) => { foreach (ListViewItem i in _lv.Items) i.Checked = false; }),
 			_bDel, Status,
 		]);
 		var note = new Label
@@ -250,8 +250,8 @@ public sealed class DuplicatesPage : Page
 		// A group counts as fully selected only when every file in it is checked; deleting such a
 		// group leaves no copy anywhere, hence the extra confirmation below.
 		var all = _groups.Where(g => g.All(f => sel.Contains(f))).ToList();
-		if (all.Count > 0 && !UI.Confirm(this, L.F("В {0} группах отмечены ВСЕ копии — после удаления файла не останется нигде. Продолжить?", all.Count), null)) return;
-		if (!UI.Confirm(this, L.F("Отправить в Корзину {0} файлов ({1})?", sel.Count, U.Bytes(sel.Sum(f => f.Size))), null)) return;
+		if (all.Count > 0 && !UI.Confirm(this, L.F("В {0} группах отмечены ВСЕ копии — после удаления файла не останется нигде. Продолжить?", all.Count))) return;
+		if (!UI.Confirm(this, L.F("Отправить в Корзину {0} файлов ({1})?", sel.Count, U.Bytes(sel.Sum(f => f.Size))))) return;
 		int code = U.ShellDelete(sel.Select(f => f.Path), true);
 		// Same rule as for folders: a file counts as deleted when it no longer exists, whatever
 		// code the shell returned.

@@ -25,11 +25,11 @@ public sealed class ToolsPage : Page
         _msi = UI.List(true, (L.T("Файл"), 260), (L.T("Тип"), 90), (L.T("Размер"), 90), (L.T("Продукт (из SummaryInfo)"), 420));
         _resetBase = UI.Chk(L.T("/ResetBase (необратимо: нельзя будет удалить установленные обновления)"), false);
         _force = UI.Chk(L.T("/force (удалить даже если драйвер используется устройством)"), false);
-        _hib = UI.Lbl("", null);
+        _hib = UI.Lbl("");
         _vss = UI.List(false, (L.T("Диск"), 60), (L.T("Занято"), 100), (L.T("Выделено"), 100), (L.T("Лимит"), 100), (L.T("Точек"), 60));
         _vssPct = new NumericUpDown { Minimum = 1, Maximum = 50, Value = 5, Width = 60, Margin = new Padding(0, 5, 8, 0) };
-        _res = UI.Lbl("", null);
-        _idx = UI.Lbl("", null);
+        _res = UI.Lbl("");
+        _idx = UI.Lbl("");
         _dump = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 260, Margin = new Padding(0, 5, 8, 0) };
 
         Controls.Add(_tabs);
@@ -87,11 +87,11 @@ public sealed class ToolsPage : Page
         var vssCard = new Panel { Dock = DockStyle.Fill, Tag = "card" };
         var vssBar = UI.Bar();
         vssBar.Controls.AddRange(new Control[] {
-            UI.Lbl(L.T("Точки восстановления (теневые копии VSS):"), null),
+            UI.Lbl(L.T("Точки восстановления (теневые копии VSS):")),
             UI.Btn(L.T("Обновить"), (_,_) => LoadVss(), true),
             UI.Btn(L.T("Оставить только последнюю"), (_,_) => DelVss(false)),
             UI.Btn(L.T("Удалить все на диске"), (_,_) => DelVss(true)),
-            UI.Lbl(L.T("лимит, %:"), null), _vssPct,
+            UI.Lbl(L.T("лимит, %:")), _vssPct,
             UI.Btn(L.T("Задать лимит"), (_,_) => VssLimit())
         });
         vssCard.Controls.Add(_vss); vssCard.Controls.Add(vssBar);
@@ -102,12 +102,12 @@ public sealed class ToolsPage : Page
             UI.Btn(L.T("Уменьшенный hiberfil (только быстрый запуск)"), (_,_) => Hib("reduced")), UI.Btn(L.T("Полный"), (_,_) => Hib("full")), UI.Btn(L.T("Включить"), (_,_) => Hib("on"))));
         stack.Controls.Add(Row(_res, UI.Btn(L.T("Отключить зарезервированное хранилище (~7 ГБ)"), (_,_) => Reserved(false)), UI.Btn(L.T("Включить"), (_,_) => Reserved(true)),
             UI.Lbl(L.T("Переключается только когда нет ожидающих обновлений."), "muted")));
-        stack.Controls.Add(Row(UI.Lbl(L.T("CompactOS (сжатие системных файлов, обычно −2…3 ГБ):"), null), UI.Btn(L.T("Состояние"), (_,_) => Compact("query")),
+        stack.Controls.Add(Row(UI.Lbl(L.T("CompactOS (сжатие системных файлов, обычно −2…3 ГБ):")), UI.Btn(L.T("Состояние"), (_,_) => Compact("query")),
             UI.Btn(L.T("Включить"), (_,_) => Compact("always")), UI.Btn(L.T("Выключить"), (_,_) => Compact("never"))));
         stack.Controls.Add(Row(_idx, UI.Btn(L.T("Перестроить индекс поиска"), (_,_) => RebuildIndex()),
             UI.Lbl(L.T("Служба WSearch перезапускается, индекс строится заново в фоне."), "muted")));
         _dump.Items.AddRange(Tools.DumpKinds.Select(k => k.Label).ToArray());
-        stack.Controls.Add(Row(UI.Lbl(L.T("Дамп памяти при BSOD:"), null), _dump, UI.Btn(L.T("Применить"), (_,_) => ApplyDump()),
+        stack.Controls.Add(Row(UI.Lbl(L.T("Дамп памяти при BSOD:")), _dump, UI.Btn(L.T("Применить"), (_,_) => ApplyDump()),
             UI.Lbl(L.T("«малый» = 256 КБ Minidump вместо MEMORY.DMP размером с ОЗУ."), "muted")));
         outer.Controls.Add(stack, 0, 1);
         t4.Controls.Add(outer);
