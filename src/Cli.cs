@@ -302,7 +302,7 @@ static class Cli
             // Pick a target language that differs from the current one so that the relocalized
             // titles must change. It is "es" when already in "en", and "en" otherwise.
             string other = lang0 == "en" ? "es" : "en";
-            string ru = string.Join("|", form.NavTitles());
+            string first = string.Join("|", form.NavTitles());
             L.Set(other); form.Relocalize();
             string tr = string.Join("|", form.NavTitles());
             L.Set(lang0); form.Relocalize();
@@ -310,7 +310,7 @@ static class Cli
             // After the switch, every character must be below 1024, so no Cyrillic text may remain
             // once the titles are translated. Switching back must reproduce the first pass
             // exactly, with 7 navigation entries.
-            Check($"main window relocalizes on the fly ({ru.Split('|')[0]} → {tr.Split('|')[0]} → {back.Split('|')[0]})", ru != tr && tr.All(c => c < 1024) && back == ru && form.NavTitles().Count == 7);
+            Check($"main window relocalizes on the fly ({first.Split('|')[0]} → {tr.Split('|')[0]} → {back.Split('|')[0]})", first != tr && tr.All(c => c < 1024) && back == first && form.NavTitles().Count == 7);
         }
         catch (Exception ex) { Check("main window relocalize test ran: " + ex.Message, false); }
 
